@@ -19,7 +19,7 @@ public abstract record SshConnectOutcome
     public sealed record Connected(ISshSession Session) : SshConnectOutcome;
 
     /// <summary>
-    /// The host key did not verify (<see cref="HostKeyVerdict.Changed"/> or <see cref="HostKeyVerdict.Unknown"/>,
+    /// The host key did not verify (<see cref="HostKeyVerdict.Changed"/> or <see cref="HostKeyVerdict.New"/>,
     /// spec §7.5). The connect did not complete; run a fresh connect once the user has confirmed the change
     /// (e.g. <c>ssh-keygen -R &lt;host&gt;</c>).
     /// </summary>

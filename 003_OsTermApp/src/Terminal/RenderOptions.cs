@@ -1,0 +1,14 @@
+using OsTerm.Core.Model;
+
+namespace OsTerm.App.Terminal;
+
+/// <summary>
+/// Per-frame view state the renderer needs beside the snapshot. It lives in the App because
+/// 002 does not know Core's settings types.
+/// </summary>
+internal readonly record struct RenderOptions(
+    CursorShape CursorShape,
+    bool CursorBlinkVisible,
+    bool Focused,
+    string Composition,
+    ushort HoveredLink);

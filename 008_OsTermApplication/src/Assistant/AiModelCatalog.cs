@@ -32,7 +32,7 @@ public sealed class AiModelCatalog
         ArgumentNullException.ThrowIfNull(candidate);
         // The address is checked only for the OpenAI-compatible provider, and before any key is
         // read or any request made.
-        if (candidate.Provider == AiProviderKind.OpenAiCompatible
+        if (candidate.Provider == AiProviderKind.Custom
             && !AiSettings.IsAcceptableBaseUrl(candidate.BaseUrl))
             throw new ArgumentException("The server address is not acceptable.", nameof(candidate));
 

@@ -1,4 +1,3 @@
-using OsTerm.Application.ServerManagement;
 using OsTerm.Core.Model;
 using OsTerm.Core.Ports;
 

@@ -77,11 +77,11 @@ public sealed class SettingsService
     /// <summary>Whether both configurations would send a stored key to the same place.</summary>
     private static bool SameKeyTarget(AiSettings a, AiSettings b)
         => a.Provider == b.Provider
-           && (a.Provider != AiProviderKind.Compatible
+           && (a.Provider != AiProviderKind.Custom
                || string.Equals(Host(a.BaseUrl), Host(b.BaseUrl), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// Authority is host plus any non-default port, so a Compatible base URL that changes only its
+    /// Authority is host plus any non-default port, so a Custom base URL that changes only its
     /// path keeps the key. A new port drops it. An unparseable URL is compared as its raw text.
     /// </summary>
     private static string Host(string url)

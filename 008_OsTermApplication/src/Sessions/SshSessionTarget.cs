@@ -193,7 +193,7 @@ public sealed class SshSessionTarget : ISessionTarget
             // On failure the session is disposed here. On success it goes to the Opened result
             // together with the shell.
             await session.DisposeAsync().ConfigureAwait(false);
-            return new SessionOpenResult.Failed(FailureReason.ServerRejected, exception.Message);
+            return new SessionOpenResult.Failed(FailureReason.ChannelRefused, exception.Message);
         }
         catch
         {
@@ -217,7 +217,7 @@ public sealed class SshSessionTarget : ISessionTarget
             case AuthMethod.Password password:
                 // A stored password is used without asking. The user is prompted only when no
                 // secret is stored.
-                string? secured = _deps.Secrets.Read(password.SecretRef);
+                string? secured = password.SecretRef is { } secretRef ? _deps.Secrets.Read(secretRef) : null;
                 credentials = secured is not null
                     ? new SshCredentials.Password(secured)
                     : await AskPassword(profile, prompter, cancellationToken).ConfigureAwait(false);

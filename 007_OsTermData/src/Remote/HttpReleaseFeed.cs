@@ -23,6 +23,14 @@ public sealed class HttpReleaseFeed : IReleaseFeed
     /// </summary>
     private const int MaxResponseBytes = 16 * 1024;
 
+    private readonly Uri _feedUrl;
+
+    /// <summary>The App keeps <see cref="FeedUrl"/>; another address reads a feed served elsewhere.</summary>
+    public HttpReleaseFeed(Uri? feedUrl = null)
+    {
+        _feedUrl = feedUrl ?? FeedUrl;
+    }
+
     public async Task<ReleaseInfo> GetLatestAsync(CancellationToken cancellationToken)
     {
         ReleaseDto? dto;
@@ -31,7 +39,7 @@ public sealed class HttpReleaseFeed : IReleaseFeed
             // A 15 s timeout surfaces as TaskCanceledException.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15), MaxResponseContentBufferSize = MaxResponseBytes };
             using var response = await http
-                .GetAsync(FeedUrl, HttpCompletionOption.ResponseContentRead, cancellationToken)
+                .GetAsync(_feedUrl, HttpCompletionOption.ResponseContentRead, cancellationToken)
                 .ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Shapes;
 
 namespace OsTerm.App.Theme;
 
@@ -29,7 +28,7 @@ internal static class Icons
     public static FrameworkElement MoreVertical(double size) =>
         new FontIcon { Glyph = "\u22EE", FontFamily = new FontFamily("Segoe UI"), FontSize = size };
 
-    private static FrameworkElement Drawn(string data, Brush foreground, bool fill) => new Path
+    private static FrameworkElement Drawn(string data, Brush foreground, bool fill) => new Microsoft.UI.Xaml.Shapes.Path
     {
         // The path mini-language is parsed the same way XAML would parse a Data attribute.
         Data = (Geometry)XamlBindingHelper.ConvertValue(typeof(Geometry), data),

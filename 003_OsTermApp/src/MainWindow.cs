@@ -75,7 +75,7 @@ sealed class MainWindow : Window
         Title = "OSTerm";
         _theme.ApplyTitleBar(AppWindow.TitleBar);
         AppWindow.Resize(new Windows.Graphics.SizeInt32(1280, 800));
-        string icon = Path.Combine(AppContext.BaseDirectory, "Assets", "OSTerm.ico");
+        string icon = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "OSTerm.ico");
         if (File.Exists(icon)) AppWindow.SetIcon(icon);
 
         BuildLayout();
@@ -98,10 +98,10 @@ sealed class MainWindow : Window
         // This starts only once XamlRoot exists, because every dialog below needs it.
         IVault vault = _services.Vault;
         await vault.OpenAsync();
-        // Any state other than Ready or Locked is treated as unreadable. Every branch either
+        // Any state other than Open or Locked is treated as unreadable. Every branch either
         // closes the window or comes back here, so the rest of startup runs only once the store
-        // reports Ready.
-        while (vault.State is not VaultState.Ready)
+        // reports Open.
+        while (vault.State is not VaultState.Open)
         {
             if (vault.State == VaultState.Locked)
             {
@@ -118,7 +118,7 @@ sealed class MainWindow : Window
             {
                 case UnreadableChoice.RestoreBackup:
                     // The store is reset before the backup flow runs. If the restore still leaves
-                    // the store not Ready, the loop asks again.
+                    // the store not Open, the loop asks again.
                     await vault.ResetAsync();
                     await BackupFlow.RestoreAsync(_services, _dialogs, _desktop);
                     break;
@@ -293,8 +293,8 @@ sealed class MainWindow : Window
 
     private void ReloadSidebar()
     {
-        // This does nothing until the store is Ready. The settings page also calls it.
-        if (_services.Vault.State != VaultState.Ready) return;
+        // This does nothing until the store is Open. The settings page also calls it.
+        if (_services.Vault.State != VaultState.Open) return;
         IReadOnlyList<ConnectionProfile> profiles = _services.ProfileService.List("");
         _connectionList.Children.Clear();
 
@@ -518,7 +518,7 @@ sealed class MainWindow : Window
         string title = session.Title;
         // A title that is a full path to an .exe is replaced by the target name.
         if (title.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) &&
-            Path.IsPathFullyQualified(title))
+            System.IO.Path.IsPathFullyQualified(title))
             title = session.Target.Name;
         // Titles over 40 characters become 39 characters plus an ellipsis, so the result is at
         // most 40. For example, a 50-character title keeps its first 39.

@@ -118,8 +118,8 @@ internal sealed class ProfileEditor
                 var problem = ProfileService.Validate(candidate);
                 if (problem != ProfileProblem.None)
                 {
-                    // Any problem other than UsernameRequired shows the host message.
-                    _error.Text = problem == ProfileProblem.UsernameRequired ? Strings.ValidationUsername : Strings.ValidationHost;
+                    // Any problem other than MissingUsername shows the host message.
+                    _error.Text = problem == ProfileProblem.MissingUsername ? Strings.ValidationUsername : Strings.ValidationHost;
                     // Cancel keeps the dialog open so the message in _error stays visible and the
                     // input can be corrected.
                     args.Cancel = true;
@@ -318,17 +318,17 @@ internal sealed class ProfileEditor
     private void AddForwardRow(PortForwardRule? rule)
     {
         var kind = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        kind.Items.Add(Strings.PortForwardLocal);
-        kind.Items.Add(Strings.PortForwardRemote);
-        kind.Items.Add(Strings.PortForwardDynamic);
+        kind.Items.Add(Strings.ForwardLocal);
+        kind.Items.Add(Strings.ForwardRemote);
+        kind.Items.Add(Strings.ForwardDynamic);
         // The cast assumes PortForwardKind values 0, 1 and 2 follow the order of the three items
         // added above. Build casts SelectedIndex back the same way.
         kind.SelectedIndex = rule is null ? 0 : (int)rule.Kind;
 
-        var targetHost = new TextBox { Header = Strings.PortForwardTargetHost, Text = rule?.TargetHost ?? "", HorizontalAlignment = HorizontalAlignment.Stretch };
-        var targetPort = new NumberBox { Header = Strings.PortForwardTargetPort, Value = rule?.TargetPort ?? 0, Minimum = 0, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
-        var bindHost = new TextBox { Header = Strings.PortForwardBindHost, Text = rule?.BindHost ?? "127.0.0.1", HorizontalAlignment = HorizontalAlignment.Stretch };
-        var bindPort = new NumberBox { Header = Strings.PortForwardBindPort, Value = rule?.BindPort ?? 0, Minimum = 0, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        var targetHost = new TextBox { Header = Strings.TargetHost, Text = rule?.TargetHost ?? "", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var targetPort = new NumberBox { Header = Strings.TargetPort, Value = rule?.TargetPort ?? 0, Minimum = 0, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        var bindHost = new TextBox { Header = Strings.BindAddress, Text = rule?.BindHost ?? "127.0.0.1", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var bindPort = new NumberBox { Header = Strings.Port, Value = rule?.BindPort ?? 0, Minimum = 0, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
 
         var row = new Grid { ColumnSpacing = 8 };
         for (var i = 0; i < 5; i++)
@@ -350,7 +350,7 @@ internal sealed class ProfileEditor
         Place(bindPort, 0, 4);
 
         var entry = (kind, bindHost, bindPort, targetHost, targetPort, row);
-        var remove = new Button { Content = Strings.DeletePortForward, VerticalAlignment = VerticalAlignment.Center };
+        var remove = new Button { Content = Strings.Remove, VerticalAlignment = VerticalAlignment.Center };
         remove.Click += (_, _) =>
         {
             _forwards.Children.Remove(row);

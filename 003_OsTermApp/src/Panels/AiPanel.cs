@@ -32,6 +32,48 @@ internal sealed class AiPanel : SidePanel, IDisposable
     // 50 ms.
     private const int RefreshIntervalMs = 50;
 
+    /// <param name="screenText">Returns the last N lines of the terminal, for "include screen".</param>
+    /// <param name="insert">Types a command into the terminal; true runs it.</param>
+    public AiPanel(AiAssistant assistant, Func<int, string> screenText, Action<string, bool> insert)
+        : base(Strings.AiAssistant)
+    {
+        _assistant = assistant;
+        _screenText = screenText;
+        _insert = insert;
+
+        _notice = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.8 };
+        _messages = new StackPanel { Spacing = 8 };
+        _scroll = new ScrollViewer { Content = _messages, Padding = new Thickness(0, 0, 8, 0) };
+        _includeScreen = new CheckBox { Content = Strings.AiIncludeScreen, IsChecked = true };
+        _question = new TextBox
+        {
+            PlaceholderText = Strings.AiAskPlaceholder,
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MaxHeight = 160,
+        };
+        _question.KeyDown += OnAskKeyDown;
+        _send = new Button { Content = Strings.AiSend };
+        _send.Click += OnAskClick;
+        Button clear = new() { Content = Strings.AiNewConversation };
+        clear.Click += OnClearClick;
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
+        buttons.Children.Add(_send);
+        buttons.Children.Add(clear);
+
+        Grid body = new() { Padding = new Thickness(12, 0, 12, 12), RowSpacing = 8 };
+        FrameworkElement[] rows = [_notice, _scroll, _includeScreen, _question, buttons];
+        for (int i = 0; i < rows.Length; i++)
+        {
+            // The message list takes the height the fixed rows leave.
+            body.RowDefinitions.Add(new RowDefinition { Height = i == 1 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+            Grid.SetRow(rows[i], i);
+            body.Children.Add(rows[i]);
+        }
+        Body = body;
+        UpdateNotice();
+    }
+
     public void Dispose()
     {
         // Cancels any request in flight before the assistant it streams from is disposed.

@@ -1,5 +1,4 @@
 using OsTerm.Ai;
-using OsTerm.Application.Backup;
 using OsTerm.Application.Services;
 using OsTerm.ConPty;
 using OsTerm.Core.Model;

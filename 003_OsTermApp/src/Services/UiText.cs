@@ -22,8 +22,8 @@ internal static class UiText
     /// </summary>
     public static string Stage(ConnectStage stage) => stage switch
     {
-        ConnectStage.VerifyingHostKey => Strings.StageVerifyingHostKey,
-        ConnectStage.OpeningShell => Strings.StageOpeningShell,
+        ConnectStage.AwaitingHostKey => Strings.StageVerifyingHostKey,
+        ConnectStage.OpeningTerminal => Strings.StageOpeningShell,
         _ => Strings.StageOpeningSocket,
     };
 
@@ -149,7 +149,7 @@ internal static class UiText
     /// </summary>
     public static string Provider(AiProviderKind kind) => kind switch
     {
-        AiProviderKind.Claude => "Claude (Anthropic)",
+        AiProviderKind.Anthropic => "Claude (Anthropic)",
         AiProviderKind.OpenAi => "ChatGPT (OpenAI)",
         AiProviderKind.Gemini => "Gemini (Google)",
         AiProviderKind.Grok => "Grok (xAI)",

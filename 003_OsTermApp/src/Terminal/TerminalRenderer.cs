@@ -339,7 +339,7 @@ internal sealed class TerminalRenderer : IDisposable
             ds.FillRectangle(x, bottom, width, lineThickness, color);
             ds.FillRectangle(x, bottom - Pixel(2), width, lineThickness, color);
         }
-        if ((attributes & CellAttributes.Curly) != 0)
+        if ((attributes & CellAttributes.CurlyUnderline) != 0)
         {
             float amplitude = Pixel(1.5f);
             // Each segment is at least two device pixels long and at most a quarter of the width,
@@ -354,7 +354,7 @@ internal sealed class TerminalRenderer : IDisposable
                     color, lineThickness);
             }
         }
-        if ((attributes & CellAttributes.Strike) != 0)
+        if ((attributes & CellAttributes.Strikethrough) != 0)
         {
             ds.FillRectangle(x, y + CellHeight / 2, width, lineThickness, color);
         }
@@ -387,10 +387,10 @@ internal sealed class TerminalRenderer : IDisposable
 
         switch (lines.Style)
         {
-            case BoxLineStyle.DiagonalUp:
+            case BoxLineStyle.DiagonalRising:
                 ds.DrawLine(x, bottom, right, y, color, light);
                 return;
-            case BoxLineStyle.DiagonalDown:
+            case BoxLineStyle.DiagonalFalling:
                 ds.DrawLine(x, y, right, bottom, color, light);
                 return;
             case BoxLineStyle.DiagonalCross:
@@ -400,9 +400,9 @@ internal sealed class TerminalRenderer : IDisposable
             case BoxLineStyle.Rounded:
                 DrawRoundedCorner(ds, lines, x, y, cx, cy, light, color);
                 return;
-            case BoxLineStyle.DashedDouble:
-            case BoxLineStyle.DashedTriple:
-            case BoxLineStyle.DashedQuadruple:
+            case BoxLineStyle.Dashed2:
+            case BoxLineStyle.Dashed3:
+            case BoxLineStyle.Dashed4:
                 DrawDashed(ds, lines, x, y, cx, cy, light, color);
                 return;
         }
@@ -422,7 +422,7 @@ internal sealed class TerminalRenderer : IDisposable
         {
             return;
         }
-        if (weight is LineWeight.Double)
+        if (weight is LineWeight.DoubleLine)
         {
             // The two strokes sit one gap either side of the centre line, and the gap is at least
             // two device pixels so they never merge.
@@ -495,8 +495,8 @@ internal sealed class TerminalRenderer : IDisposable
     {
         int dashes = lines.Style switch
         {
-            BoxLineStyle.DashedDouble => 2,
-            BoxLineStyle.DashedTriple => 3,
+            BoxLineStyle.Dashed2 => 2,
+            BoxLineStyle.Dashed3 => 3,
             _ => 4,
         };
         // A dashed glyph is treated as vertical when it has an up arm, and otherwise as horizontal
@@ -525,7 +525,7 @@ internal sealed class TerminalRenderer : IDisposable
     {
         switch (block.Kind)
         {
-            case BlockKind.Fraction:
+            case BlockKind.Rectangle:
             {
                 // Fraction edges are given in eighths of the cell and each edge is snapped
                 // separately.
@@ -548,19 +548,19 @@ internal sealed class TerminalRenderer : IDisposable
                 // cell exactly.
                 float midX = Snap(CellWidth / 2);
                 float midY = Snap(CellHeight / 2);
-                if ((block.Parts & 1) != 0)
+                if ((block.Parts & Quadrant.UpperLeft) != 0)
                 {
                     ds.FillRectangle(x, y, midX, midY, color);
                 }
-                if ((block.Parts & 2) != 0)
+                if ((block.Parts & Quadrant.UpperRight) != 0)
                 {
                     ds.FillRectangle(x + midX, y, CellWidth - midX, midY, color);
                 }
-                if ((block.Parts & 4) != 0)
+                if ((block.Parts & Quadrant.LowerLeft) != 0)
                 {
                     ds.FillRectangle(x, y + midY, midX, CellHeight - midY, color);
                 }
-                if ((block.Parts & 8) != 0)
+                if ((block.Parts & Quadrant.LowerRight) != 0)
                 {
                     ds.FillRectangle(x + midX, y + midY, CellWidth - midX, CellHeight - midY, color);
                 }

@@ -38,29 +38,28 @@ sealed class TerminalTab : Grid, IDisposable
 
     private const long NotificationIntervalMs = 2000;
 
-    public TerminalTab(AppServices services)
+    public TerminalTab(TerminalSession session, AppServices services, DialogService dialogs, DesktopServices desktop)
     {
         _services = services;
-        _dialogs = services.Dialogs;
-        _desktop = services.Desktop;
+        _dialogs = dialogs;
+        _desktop = desktop;
         // The tab must be built on the window thread, because every session event below is sent
         // back to the queue taken here.
         _dispatcher = DispatcherQueue.GetForCurrentThread();
 
-        Session = services.Sessions.Create(MainWindow.ClipboardHost);
-        View = new TerminalView(Session);
-        View.StatusChanged += OnMenuCommand;
-        View.RelativeDirectoryRequested += ChangeDirectory;
+        Session = session;
+        View = new TerminalView(services.Settings.Current);
+        View.Attach(Session, Session.Target.FontSize);
+        View.MenuCommand += OnMenuCommand;
+        View.FindRequested += ShowFind;
         View.LinkActivated += (uri, confirm) => _ = OpenLinkAsync(uri, confirm);
-        View.SetPasteConfirmation(ConfirmPasteAsync);
-        View.SetNotificationTitle(ApplicationInfo.Product);
+        View.PasteConfirmation = ConfirmPasteAsync;
 
         // The session raises its events off the window thread, so each handler only sends work to
         // the dispatcher and touches no UI itself.
         var tab = this;
-        TerminalSession session = Session;
         session.TitleChanged += () => tab._dispatcher.TryEnqueue(() => tab.TitleChanged?.Invoke());
-        session.BellRang += () => tab._dispatcher.TryEnqueue(() => tab.BellRung?.Invoke());
+        session.BellRung += () => tab._dispatcher.TryEnqueue(() => tab.BellRung?.Invoke());
         session.StateChanged += () =>
         {
             // Read the state when the event is raised, so the window thread sees each state in
@@ -79,13 +78,13 @@ sealed class TerminalTab : Grid, IDisposable
                 tab.OnRemoteCopy(text);
             }
         });
-        session.RemoteCopyRequested += text =>
+        session.ClipboardWriteRequested += text =>
         {
             // Store the text before posting, so the queued call always finds it.
             Volatile.Write(ref tab._remoteCopy, text);
             copy.Post();
         };
-        session.DesktopNotificationRequested += (heading, body) =>
+        session.NotificationRequested += (heading, body) =>
         {
             // Notifications are rate-limited on the raising thread, so dropped ones never reach
             // the queue.
@@ -112,7 +111,7 @@ sealed class TerminalTab : Grid, IDisposable
         };
         _findText = new TextBox
         {
-            PlaceholderText = Strings.FindInSession,
+            PlaceholderText = Strings.FindPlaceholder,
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(8, 5, 8, 4),
         };
@@ -219,7 +218,7 @@ sealed class TerminalTab : Grid, IDisposable
             // Disabled at once so repeated clicks start only one connect; the next state change
             // replaces the button.
             reconnect.IsEnabled = false;
-            Session.ConnectAsync();
+            _ = Session.ConnectAsync();
         };
         _status.ActionButton = reconnect;
     }
@@ -269,7 +268,7 @@ sealed class TerminalTab : Grid, IDisposable
         ToolTipService.SetToolTip(close, Strings.Close);
         close.Click += (_, _) => HideFind();
 
-        UIElement[] items = [_findText, _matchCase, previous, next, _findResult, close];
+        FrameworkElement[] items = [_findText, _matchCase, previous, next, _findResult, close];
         for (var i = 0; i < items.Length; i++)
         {
             Grid.SetColumn(items[i], i);

@@ -869,7 +869,7 @@ internal sealed class TerminalView : Grid, IDisposable
         {
             2 => OsTerm.Terminal.Terminal.SelectionUnit.Word,
             3 => OsTerm.Terminal.Terminal.SelectionUnit.Line,
-            _ => OsTerm.Terminal.Terminal.SelectionUnit.Cell,
+            _ => OsTerm.Terminal.Terminal.SelectionUnit.Character,
         };
         _session.BeginSelection(row, col, unit);
         _selecting = true;
@@ -953,7 +953,7 @@ internal sealed class TerminalView : Grid, IDisposable
             return;
         }
         _selecting = false;
-        var text = _session.EndSelection(collapseEmpty: _clickCount == 1);
+        var text = _session.EndSelection(wasSingleClick: _clickCount == 1);
         if (_settings.CopyOnSelect && text.Length > 0)
         {
             DesktopServices.CopyText(text);

@@ -129,7 +129,7 @@ public sealed partial class Terminal : IVtParserHandler
 
     /// <summary>
     /// Kitty keyboard protocol flags (CSI u), as last negotiated. Only
-    /// <see cref="KeyboardModes.DisambiguateEscapeCodes"/> is encoded by the
+    /// the disambiguate bit (1) of <see cref="KeyboardModes.KittyFlags"/> is encoded by the
     /// platform's key encoder; the others are reported back faithfully so an
     /// application that queries the stack gets a truthful answer.
     /// </summary>
@@ -251,7 +251,7 @@ public sealed partial class Terminal : IVtParserHandler
                 // History keeps trimmed copies, so a restored line is copied into a line of the
                 // full new width.
                 var restored = new TerminalLine(columns);
-                restored.CopyFrom(moved);
+                restored.CopyFrom(moved!);
                 lines.Insert(0, restored);
                 cursorRow++;
                 added--;
@@ -369,7 +369,7 @@ public sealed partial class Terminal : IVtParserHandler
         Palette.CopyTo(snapshot.Palette);
     }
 
-    public string GetLinkUri(ushort linkId) => _links.Get(linkId);
+    public string? GetLinkUri(ushort linkId) => _links.Get(linkId);
 
     private void Index()
     {
@@ -600,6 +600,46 @@ public sealed partial class Terminal : IVtParserHandler
         _readingAnchor = -1;
         _pendingWrap = false;
         ClearSelection();
+    }
+
+    /// <summary>DECSC: into the current screen's slot.</summary>
+    private void SaveCursor()
+    {
+        ref var saved = ref IsAlternateScreen ? ref _savedAlternate : ref _savedPrimary;
+        saved.Row = _row;
+        saved.Col = _col;
+        saved.Pen = _pen;
+        saved.OriginMode = _originMode;
+        saved.AutoWrap = _autoWrap;
+        saved.G0Graphics = _g0Graphics;
+        saved.G1Graphics = _g1Graphics;
+        saved.UseG1 = _useG1;
+        saved.PendingWrap = _pendingWrap;
+        saved.IsSet = true;
+    }
+
+    /// <summary>DECRC: with nothing saved (or after RIS) xterm homes the cursor with the default pen.</summary>
+    private void RestoreCursor()
+    {
+        ref var saved = ref IsAlternateScreen ? ref _savedAlternate : ref _savedPrimary;
+        if (!saved.IsSet)
+        {
+            _pen = default;
+            _originMode = false;
+            SetCursor(0, 0);
+            return;
+        }
+
+        _pen = saved.Pen;
+        _originMode = saved.OriginMode;
+        _autoWrap = saved.AutoWrap;
+        _g0Graphics = saved.G0Graphics;
+        _g1Graphics = saved.G1Graphics;
+        _useG1 = saved.UseG1;
+        _row = Math.Clamp(saved.Row, 0, _rows - 1);
+        _col = Math.Clamp(saved.Col, 0, _columns - 1);
+        _pendingWrap = saved.PendingWrap;
+        _hasLastCell = false;
     }
 
     private void FullReset()
@@ -2515,7 +2555,9 @@ public sealed partial class Terminal : IVtParserHandler
     {
         var columns = new List<int>();
         var text = LineTextWithColumns(position.Line, columns);
-        foreach (Match match in UrlPattern().Matches(text))
+        // The pattern stops at whitespace and the delimiters that commonly wrap a URL in prose;
+        // trailing punctuation that is almost never part of the URL is trimmed after.
+        foreach (Match match in UrlDetection.UriRegex().Matches(text))
         {
             var url = TrimUrl(match.Value);
             // Trimming removes characters only from the end, so the match start is unchanged and
@@ -2530,14 +2572,6 @@ public sealed partial class Terminal : IVtParserHandler
 
         return null;
     }
-
-    // Greedy match, stopping at whitespace and the delimiters that commonly wrap
-    // a URL in prose; trailing punctuation that is almost never part of the URL
-    // is trimmed after.
-    [GeneratedRegex("""
-        \bhttps?://[^\s"'<>`|│]+
-        """, RegexOptions.CultureInvariant)]
-    private static partial Regex UrlPattern();
 
     private static string TrimUrl(string url)
     {

@@ -152,7 +152,7 @@ public static class KeyEncoder
     /// <summary>
     /// The bytes a printable character with Ctrl or Alt held sends. Plain text (no Control/Alt) is the
     /// text-commit path's business, not the keyboard's, so it returns <c>null</c> and the caller leaves
-    /// the character for <see cref="VtTerminalSession.CommitText" />.
+    /// the character for <c>TerminalSession.SendText</c>.
     /// </summary>
     public static string? EncodeCharacter(int codePoint, KeyModifiers modifiers, KeyboardModes modes)
     {

@@ -36,7 +36,7 @@ public sealed class GeminiChatClient : AiChatClient
     }
 
     private protected override string? TextOf(JsonNode? data) =>
-        string.Concat(Items(data?["candidates"]?[0]?["content"]?["parts"]).Select(p => Text(p?["text"])));
+        string.Concat(Items(Items(data?["candidates"]).FirstOrDefault()?["content"]?["parts"]).Select(p => Text(p?["text"])));
 
     // Names come as "models/gemini-…"; only models that can chat are offered (the list also holds embedders).
     private protected override IEnumerable<string?> ModelIds(JsonNode? list) =>

@@ -42,5 +42,7 @@ public sealed class OpenAiChatClient : AiChatClient
         return Post("chat/completions", body);
     }
 
-    private protected override string? TextOf(JsonNode? data) => Text(data?["choices"]?[0]?["delta"]?["content"]);
+    // Some servers send chunks with no choices (usage, content-filter results); those carry no text.
+    private protected override string? TextOf(JsonNode? data) =>
+        Text(Items(data?["choices"]).FirstOrDefault()?["delta"]?["content"]);
 }

@@ -19,7 +19,7 @@ namespace Microsoft.Graphics.Canvas
     public enum CanvasAntialiasing { Antialiased, Aliased }
 
     [Flags]
-    public enum CanvasDrawTextOptions { Default = 0, NoPixelSnap = 1, Clip = 2, EnableColorFont = 4 }
+    public enum CanvasDrawTextOptions { EnableColorFont = 4 }
 
     public sealed class CanvasDrawingSession : ICanvasResourceCreator, IDisposable
     {
@@ -43,7 +43,7 @@ namespace Microsoft.Graphics.Canvas
 
 namespace Microsoft.Graphics.Canvas.Text
 {
-    public enum CanvasWordWrapping { Wrap, NoWrap, EmergencyBreak, WholeWord, Character }
+    public enum CanvasWordWrapping { NoWrap = 1 }
 
     public sealed class CanvasTextFormat : IDisposable
     {
@@ -68,7 +68,7 @@ namespace Microsoft.Graphics.Canvas.Text
 
 namespace Microsoft.Graphics.Canvas.Geometry
 {
-    public enum CanvasFigureLoop { Open, Closed }
+    public enum CanvasFigureLoop { Open }
 
     public sealed class CanvasPathBuilder : IDisposable
     {

@@ -10,13 +10,13 @@ namespace OsTerm.App.Services;
 /// </summary>
 internal sealed class DialogService
 {
-    private readonly Func<Microsoft.UI.Xaml.XamlRoot> _xamlRoot;
+    private readonly Func<Microsoft.UI.Xaml.XamlRoot?> _xamlRoot;
     /// <summary>
     /// Completes when the most recently queued dialog finishes. Starts as already completed.
     /// </summary>
     private Task _tail;
 
-    public DialogService(Func<Microsoft.UI.Xaml.XamlRoot> xamlRoot)
+    public DialogService(Func<Microsoft.UI.Xaml.XamlRoot?> xamlRoot)
     {
         _xamlRoot = xamlRoot;
         _tail = Task.CompletedTask;

@@ -42,6 +42,8 @@ internal static class VaultDialogs
             dialog.Loaded += (_, _) => password.Focus(FocusState.Programmatic);
             if (await dialogs.ShowAsync(dialog) != ContentDialogResult.Primary) return false;
             if (await vault.UnlockAsync(password.Password)) return true;
+            // A file that turned out damaged is no password problem; the caller handles that state.
+            if (vault.State != VaultState.Locked) return false;
             error = Strings.WrongPassword;
         }
     }

@@ -153,6 +153,7 @@ internal static class UiText
         AiProviderKind.OpenAi => "ChatGPT (OpenAI)",
         AiProviderKind.Gemini => "Gemini (Google)",
         AiProviderKind.Grok => "Grok (xAI)",
+        AiProviderKind.Codex => "Codex (OpenAI)",
         _ => Strings.ProviderCustom,
     };
 

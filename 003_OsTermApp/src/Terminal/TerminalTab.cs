@@ -158,7 +158,7 @@ sealed class TerminalTab : Grid, IDisposable
         switch (state)
         {
             case SessionState.Connecting c:
-                Show(InfoBarSeverity.Informational, UiText.Stage(c.Stage));
+                Show(InfoBarSeverity.Informational, UiText.Format(UiText.Stage(c.Stage), Session.Target.Name));
                 break;
 
             case SessionState.AwaitingUser a:

@@ -3,9 +3,6 @@ using OsTerm.Application.Assistant;
 using OsTerm.Application.Services;
 using OsTerm.Core.Model;
 using OsTerm.Core.Ports;
-using OsTerm.Data;
-using OsTerm.Data.Stores;
-using OsTerm.Data.Vault;
 using OsTerm.Stubs;
 
 namespace OsTerm.Tests;
@@ -17,18 +14,12 @@ public sealed class AiTests : IDisposable
     private static readonly string[] Models = ["model-a", "model-b"];
 
     private readonly AiServer _server = new(Models, Key);
-    private readonly string _dir = Directory.CreateTempSubdirectory("osterm-ai-").FullName;
+    private TestVault? _vault;
 
     public void Dispose()
     {
         _server.Dispose();
-        Directory.Delete(_dir, recursive: true);
-    }
-
-    private sealed class PlainProtector : IKeyProtector
-    {
-        public byte[] Protect(byte[] key) => key.ToArray();
-        public byte[] Unprotect(byte[] protectedKey) => protectedKey.ToArray();
+        _vault?.Dispose();
     }
 
     private AiSettings Custom => new()
@@ -37,13 +28,11 @@ public sealed class AiTests : IDisposable
         BaseUrl = new Uri(_server.BaseAddress, "v1").AbsoluteUri,
     };
 
-    /// <summary>Settings and secret store as the App joins them, in a temp folder.</summary>
+    /// <summary>Settings and secret store as the App joins them, on a temp vault.</summary>
     private async Task<SettingsService> SettingsAsync(AiSettings ai, string? key)
     {
-        var paths = new AppDataPaths(_dir);
-        var vault = new EncryptedVault(paths, new PlainProtector(), 1000);
-        await vault.OpenAsync(default);
-        var settings = new SettingsService(new JsonSettingsStore(paths), new SecretStore(vault));
+        _vault = await TestVault.CreateAsync();
+        var settings = new SettingsService(_vault.Settings, _vault.Secrets);
         await settings.SaveAsync(settings.Current with { Ai = ai });
         if (key is not null) await settings.SetAiApiKeyAsync(key);
         return settings;

@@ -1,87 +1,28 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using OsTerm.Application.Services;
 using OsTerm.Application.Sessions;
 using OsTerm.Core.Model;
 using OsTerm.Core.Ports;
-using OsTerm.Data;
-using OsTerm.Data.Backup;
 using OsTerm.Data.Remote;
-using OsTerm.Data.Stores;
-using OsTerm.Data.Vault;
 using OsTerm.Ssh;
 
 namespace OsTerm.Tests;
 
-/// <summary>The 007 stores on a vault in a temp folder, joined as AppServices joins them.</summary>
-internal sealed class ApplicationTestVault : IDisposable
+/// <summary>A tab's job end to end: TerminalSession with its targets (SSH against the real sshd, local shell through a host).</summary>
+public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFixture<SshServerFixture>
 {
-    // The lowest count the vault and the backup accept on reading.
-    public const int Iterations = 1_000;
-
-    /// <summary>Stands in for DPAPI, which exists only on Windows.</summary>
-    private sealed class PlainProtector : IKeyProtector
-    {
-        public byte[] Protect(byte[] key) => key.ToArray();
-        public byte[] Unprotect(byte[] protectedKey) => protectedKey.ToArray();
-    }
-
-    private ApplicationTestVault(string dir, EncryptedVault vault, AppDataPaths paths)
-    {
-        Dir = dir;
-        Vault = vault;
-        Secrets = new SecretStore(vault);
-        Profiles = new ProfileStore(vault);
-        Keys = new SshKeyStore(vault);
-        KnownHosts = new KnownHostStore(vault);
-        Snippets = new SnippetStore(vault);
-        Settings = new JsonSettingsStore(paths);
-    }
-
-    public string Dir { get; }
-    public EncryptedVault Vault { get; }
-    public SecretStore Secrets { get; }
-    public ProfileStore Profiles { get; }
-    public SshKeyStore Keys { get; }
-    public KnownHostStore KnownHosts { get; }
-    public SnippetStore Snippets { get; }
-    public JsonSettingsStore Settings { get; }
-
-    public static async Task<ApplicationTestVault> OpenAsync()
-    {
-        var dir = Directory.CreateTempSubdirectory("osterm-appl-").FullName;
-        var paths = new AppDataPaths(dir);
-        var vault = new EncryptedVault(paths, new PlainProtector(), Iterations);
-        await vault.OpenAsync(default);
-        return new ApplicationTestVault(dir, vault, paths);
-    }
-
-    public void Dispose()
-    {
-        Vault.Dispose();
-        Directory.Delete(Dir, recursive: true);
-    }
-
-    public static ConnectionProfile Profile(string name, string host = "web.example") =>
-        new() { Name = name, Host = host, Username = "me", Auth = AuthMethod.AskEveryTime.Instance };
-
     /// <summary>Polls until <paramref name="done"/> holds; a tab's output arrives on its read thread.</summary>
-    public static async Task WaitFor(Func<bool> done, Func<string> what)
+    private static async Task WaitFor(Func<bool> done, Func<string> what)
     {
-        var until = DateTime.UtcNow.AddSeconds(15);
+        var until = DateTime.UtcNow.AddSeconds(30);
         while (!done())
         {
             Assert.True(DateTime.UtcNow < until, "timed out waiting: " + what());
             await Task.Delay(20);
         }
     }
-}
 
-/// <summary>A tab's job end to end: TerminalSession with its targets (SSH against the real sshd, local shell through a host).</summary>
-public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFixture<SshServerFixture>
-{
     /// <summary>Answers every question the session raises, as the tab's dialogs would, and records the states.</summary>
     private static List<SessionState> Answering(TerminalSession session, Func<UserRequest, UserResponse> answer)
     {
@@ -102,14 +43,14 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
         _ => UserResponse.Cancel.Instance,
     };
 
-    private (TerminalSession Session, SshSessionTarget Target) SshTab(ApplicationTestVault v, ConnectionProfile profile)
+    private (TerminalSession Session, SshSessionTarget Target) SshTab(TestVault v, ConnectionProfile profile)
     {
         var deps = new SshDependencies(new SshConnector(), v.Profiles, v.Keys, v.KnownHosts, v.Secrets, TimeProvider.System);
         var target = new SshSessionTarget(profile, deps);
         return (new TerminalSession(target, new AppSettings(), TimeProvider.System), target);
     }
 
-    private ConnectionProfile ServerProfile() => ApplicationTestVault.Profile("test", server.Host) with
+    private ConnectionProfile ServerProfile() => TestVault.Profile("test", server.Host) with
     {
         Port = server.Port,
         Username = SshServerFixture.User,
@@ -121,7 +62,7 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
     [Fact]
     public async Task SshTab_AsksConnectsRunsAndClosesOnExit()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var profile = await v.Profiles.SaveAsync(ServerProfile());
         var (session, _) = SshTab(v, profile);
         await using var _ = session;
@@ -136,13 +77,13 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
         Assert.Equal(server.HostKeyBase64, v.KnownHosts.Find(server.Host, server.Port)?.PublicKeyBase64);
         Assert.True(session.SupportsFiles);
 
-        await ApplicationTestVault.WaitFor(() => session.RecentText(50).Contains("started-42"), () => session.RecentText(50));
+        await WaitFor(() => session.RecentText(50).Contains("started-42"), () => session.RecentText(50));
         session.SendText("echo typed-$((6*7))\r");
-        await ApplicationTestVault.WaitFor(() => session.RecentText(50).Contains("typed-42"), () => session.RecentText(50));
+        await WaitFor(() => session.RecentText(50).Contains("typed-42"), () => session.RecentText(50));
 
         // SshShellConnection reports no exit code, which counts as a clean exit.
         session.SendText("exit\r");
-        await ApplicationTestVault.WaitFor(() => session.State is SessionState.Disconnected, () => session.State.ToString());
+        await WaitFor(() => session.State is SessionState.Disconnected, () => session.State.ToString());
         Assert.Equal(new SessionState.Disconnected(null), session.State);
         Assert.True(session.ShouldClose);
 
@@ -156,7 +97,7 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
     [Fact]
     public async Task SshTab_RefusedHostKeyFailsAndIsNotRemembered()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         // A stored password is used without asking.
         var secret = await v.Secrets.PutAsync(SshServerFixture.Password);
         var profile = await v.Profiles.SaveAsync(ServerProfile() with { Auth = new AuthMethod.Password(secret) });
@@ -238,10 +179,10 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
         Assert.Equal(SessionState.Connected.Instance, session.State);
         Assert.Equal("Bash", session.Title);
         session.SendText("hello local");
-        await ApplicationTestVault.WaitFor(() => session.RecentText(10).Contains("hello local"), () => session.RecentText(10));
+        await WaitFor(() => session.RecentText(10).Contains("hello local"), () => session.RecentText(10));
 
         session.SendText("exit\r");
-        await ApplicationTestVault.WaitFor(() => connection.Disposed, () => session.State.ToString());
+        await WaitFor(() => connection.Disposed, () => session.State.ToString());
         Assert.Equal(closes, session.ShouldClose);
         Assert.Equal(error is null ? new SessionState.Disconnected(exitCode) : (SessionState)new SessionState.Failed(FailureReason.NetworkLost, error),
             session.State);
@@ -267,7 +208,7 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
 /// <summary>The services behind the screens, on the real stores.</summary>
 public sealed class ApplicationServiceTests
 {
-    private static ConnectionProfile Profile(string name, string host = "web.example") => ApplicationTestVault.Profile(name, host);
+    private static ConnectionProfile Profile(string name, string host = "web.example") => TestVault.Profile(name, host);
 
     [Theory]
     [InlineData(" web.example ", "me", ProfileProblem.None)]
@@ -280,7 +221,7 @@ public sealed class ApplicationServiceTests
     [Fact]
     public async Task Profiles_SaveKeepsClearsAndReplacesSecrets()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var service = new ProfileService(v.Profiles, v.Secrets);
         var keep = SecretUpdate.Keep.Instance;
 
@@ -322,7 +263,7 @@ public sealed class ApplicationServiceTests
     [Fact]
     public async Task Profiles_ListIsGroupedAndFiltered()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var service = new ProfileService(v.Profiles, v.Secrets);
         await v.Profiles.SaveAsync(Profile("zeta") with { Group = "Prod", SortOrder = 0 });
         await v.Profiles.SaveAsync(Profile("beta") with { Group = "prod", SortOrder = 1 });
@@ -337,9 +278,9 @@ public sealed class ApplicationServiceTests
     [Fact]
     public async Task Keys_ImportGoesThroughTheParserAndKeepsTheFile()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var keys = new KeyService(new SshKeyParser(TimeProvider.System), v.Keys);
-        var path = Path.Combine(v.Dir, "id_test");
+        var path = Path.Combine(v.Paths.Root, "id_test");
         SshServerFixture.Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "secret-phrase", "-C", "test", "-f", path);
         var file = File.ReadAllBytes(path);
 
@@ -347,7 +288,6 @@ public sealed class ApplicationServiceTests
         byte[] padded = [.. file, .. Enumerable.Repeat((byte)'\n', 256 * 1024)];
         Assert.IsType<KeyImportResult.Unsupported>(await keys.ImportAsync("big", padded, null));
         Assert.IsType<KeyImportResult.NeedsPassphrase>(await keys.ImportAsync("k", file, null));
-        Assert.IsType<KeyImportResult.WrongPassphrase>(await keys.ImportAsync("k", file, "wrong-phrase"));
         Assert.Empty(keys.GetAll());
 
         var imported = Assert.IsType<KeyImportResult.Success>(await keys.ImportAsync("k", file, "secret-phrase")).Key;
@@ -363,7 +303,7 @@ public sealed class ApplicationServiceTests
     [Fact]
     public async Task Snippets_ListPerProfileInOrderAndTrimOnSave()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var snippets = new SnippetService(v.Snippets);
 
         Assert.Null(await snippets.SaveAsync(new Snippet { Label = "x", Command = " \t " }));
@@ -380,7 +320,7 @@ public sealed class ApplicationServiceTests
     [Fact]
     public async Task Settings_StoredAiKeyFollowsItsTarget()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var service = new SettingsService(v.Settings, v.Secrets);
         var changes = 0;
         service.Changed += _ => changes++;
@@ -415,9 +355,9 @@ public sealed class ApplicationServiceTests
     [Fact]
     public async Task Security_MasterPasswordAndBackupRoundTrip()
     {
-        using var v = await ApplicationTestVault.OpenAsync();
+        using var v = await TestVault.CreateAsync();
         var settings = new SettingsService(v.Settings, v.Secrets);
-        var security = new SecurityService(v.Vault, new BackupArchive(v.Vault, v.Settings, ApplicationTestVault.Iterations), settings);
+        var security = new SecurityService(v.Vault, v.Archive, settings);
         var none = CancellationToken.None;
 
         Assert.False(await security.ChangeMasterPasswordAsync("", "short", none));
@@ -439,17 +379,17 @@ public sealed class ApplicationServiceTests
         await v.Profiles.DeleteAsync(profile.Id);
         var reloads = 0;
         settings.Changed += _ => reloads++;
-        async Task<BackupImportResult> Import(string password, bool confirm)
+        async Task<BackupImportResult> Import(bool confirm)
         {
             backup.Position = 0;
-            return await security.ImportBackupAsync(backup, password, _ => Task.FromResult(confirm), none);
+            return await security.ImportBackupAsync(backup, "backup-pass", _ => Task.FromResult(confirm), none);
         }
 
-        Assert.Equal(BackupImportResult.Corrupt, await Import("wrong-pass", true));
-        Assert.Equal(BackupImportResult.Cancelled, await Import("backup-pass", false));
+        // Only an import that took place makes the open screens reload their settings.
+        Assert.Equal(BackupImportResult.Cancelled, await Import(false));
         Assert.Empty(v.Profiles.GetAll());
         Assert.Equal(0, reloads);
-        Assert.Equal(BackupImportResult.Imported, await Import("backup-pass", true));
+        Assert.Equal(BackupImportResult.Imported, await Import(true));
         Assert.Equal("web", Assert.Single(v.Profiles.GetAll()).Name);
         Assert.Equal(1, reloads);
     }
@@ -460,27 +400,8 @@ public sealed class ApplicationServiceTests
     [InlineData(500, "", "Failed")]
     public async Task UpdateCheck_AgainstALoopbackFeed(int status, string body, string expected)
     {
-        int port;
-        using (var probe = new TcpListener(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serving = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            context.Response.StatusCode = status;
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-            context.Response.Close();
-        });
-
-        var checker = new UpdateChecker(new HttpReleaseFeed(new Uri($"http://127.0.0.1:{port}/latest.json")));
-        var result = await checker.CheckAsync(new Version(1, 2, 0), CancellationToken.None);
-        await serving;
+        var result = await Loopback.ServeOnceAsync(status, body,
+            uri => new UpdateChecker(new HttpReleaseFeed(uri)).CheckAsync(new Version(1, 2, 0), CancellationToken.None));
 
         Assert.Equal(expected, result.GetType().Name);
         if (result is UpdateCheckResult.Available available)

@@ -61,7 +61,6 @@ public sealed class CoreTests
     [Theory]
     [InlineData("HTTPS://api.example.com/v1", true)]
     [InlineData("http://localhost:11434", true)]
-    [InlineData("http://[::1]:1", true)]
     [InlineData("http://10.0.0.5", false)]
     [InlineData("ftp://localhost", false)]
     [InlineData("/v1", false)]

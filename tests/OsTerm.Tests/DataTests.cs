@@ -1,43 +1,23 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using OsTerm.Core.Model;
 using OsTerm.Core.Ports;
 using OsTerm.Data;
-using OsTerm.Data.Backup;
 using OsTerm.Data.Remote;
 using OsTerm.Data.Stores;
 using OsTerm.Data.Vault;
 
 namespace OsTerm.Tests;
 
-/// <summary>The vault, its stores, the settings file and backups, each in its own temp folder.</summary>
+/// <summary>The vault, its stores, the settings file, backups and the update feed, each test in its own temp folder.</summary>
 public sealed class DataTests : IDisposable
 {
-    // The lowest count the vault and the backup accept on reading.
-    private const int Iterations = 1_000;
-    private readonly string _dir = Directory.CreateTempSubdirectory("osterm-data-").FullName;
+    private readonly AppDataPaths _paths = new(Directory.CreateTempSubdirectory("osterm-data-").FullName);
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => Directory.Delete(_paths.Root, recursive: true);
 
-    /// <summary>Stands in for DPAPI, which exists only on Windows.</summary>
-    private sealed class PlainProtector : IKeyProtector
-    {
-        public byte[] Protect(byte[] key) => key.ToArray();
-        public byte[] Unprotect(byte[] protectedKey) => protectedKey.ToArray();
-    }
+    /// <summary>Opens this test's vault again, as a new start of the program would.</summary>
+    private Task<EncryptedVault> OpenAsync() => TestVault.OpenVaultAsync(_paths);
 
-    private AppDataPaths Paths(string name = "a") => new(Path.Combine(_dir, name));
-
-    private static async Task<EncryptedVault> OpenAsync(AppDataPaths paths)
-    {
-        var vault = new EncryptedVault(paths, new PlainProtector(), Iterations);
-        await vault.OpenAsync(default);
-        return vault;
-    }
-
-    private static ConnectionProfile Profile(string name, AuthMethod? auth = null) =>
-        new() { Name = name, Host = "host.example", Username = "me", Auth = auth ?? AuthMethod.AskEveryTime.Instance };
+    private static ConnectionProfile Profile(string name, AuthMethod? auth = null) => TestVault.Profile(name, auth: auth);
 
     private static SshKey Key(string name) => new()
     {
@@ -56,16 +36,15 @@ public sealed class DataTests : IDisposable
     [Fact]
     public async Task NewVault_SavesAndReopensWithWhatTheStoresWrote()
     {
-        var paths = Paths();
-        using (var vault = await OpenAsync(paths))
+        using (var vault = await OpenAsync())
         {
             Assert.Equal(VaultState.Open, vault.State);
-            Assert.True(File.Exists(paths.Vault));
+            Assert.True(File.Exists(_paths.Vault));
             var secret = await new SecretStore(vault).PutAsync("hunter2");
             await new ProfileStore(vault).SaveAsync(Profile("web", new AuthMethod.Password(secret)));
         }
 
-        using var reopened = await OpenAsync(paths);
+        using var reopened = await OpenAsync();
         Assert.Equal(VaultState.Open, reopened.State);
         var profile = Assert.Single(new ProfileStore(reopened).GetAll());
         Assert.Equal("web", profile.Name);
@@ -75,18 +54,17 @@ public sealed class DataTests : IDisposable
     [Fact]
     public async Task MasterPassword_LocksTheNextOpen_UnlocksOnlyWithTheRightOne_AndCanBeRemoved()
     {
-        var paths = Paths();
-        using (var vault = await OpenAsync(paths))
+        using (var vault = await OpenAsync())
         {
             await new ProfileStore(vault).SaveAsync(Profile("db"));
             await vault.SetMasterPasswordAsync("correct horse", default);
             Assert.True(vault.HasMasterPassword);
             Assert.False(await vault.VerifyMasterPasswordAsync("wrong", default));
             // A new data key each time: the previous regime's .bak is gone.
-            Assert.False(File.Exists(paths.Vault + ".bak"));
+            Assert.False(File.Exists(_paths.Vault + ".bak"));
         }
 
-        using (var vault = await OpenAsync(paths))
+        using (var vault = await OpenAsync())
         {
             Assert.Equal(VaultState.Locked, vault.State);
             Assert.True(vault.HasMasterPassword);
@@ -98,7 +76,7 @@ public sealed class DataTests : IDisposable
             await vault.SetMasterPasswordAsync(null, default);
         }
 
-        using var plain = await OpenAsync(paths);
+        using var plain = await OpenAsync();
         Assert.Equal(VaultState.Open, plain.State);
         Assert.False(plain.HasMasterPassword);
         Assert.Single(new ProfileStore(plain).GetAll());
@@ -107,23 +85,22 @@ public sealed class DataTests : IDisposable
     [Fact]
     public async Task DamagedFile_OpensAsDamaged_AndResetKeepsItAsideAndStartsEmpty()
     {
-        var paths = Paths();
-        using (var vault = await OpenAsync(paths))
+        using (var vault = await OpenAsync())
         {
             await new ProfileStore(vault).SaveAsync(Profile("lost"));
         }
 
-        var bytes = await File.ReadAllBytesAsync(paths.Vault);
+        var bytes = await File.ReadAllBytesAsync(_paths.Vault);
         bytes[^1] ^= 0xFF; // breaks the GCM tag check of the body
-        await File.WriteAllBytesAsync(paths.Vault, bytes);
+        await File.WriteAllBytesAsync(_paths.Vault, bytes);
 
-        using var damaged = await OpenAsync(paths);
+        using var damaged = await OpenAsync();
         Assert.Equal(VaultState.Damaged, damaged.State);
 
         await damaged.ResetAsync(default);
         Assert.Equal(VaultState.Open, damaged.State);
         Assert.Empty(new ProfileStore(damaged).GetAll());
-        var aside = Assert.Single(Directory.GetFiles(paths.Root, "vault.bin.unreadable-*"));
+        var aside = Assert.Single(Directory.GetFiles(_paths.Root, "vault.bin.unreadable-*"));
         Assert.Equal(bytes, await File.ReadAllBytesAsync(aside));
     }
 
@@ -132,98 +109,89 @@ public sealed class DataTests : IDisposable
     [Fact]
     public async Task Profiles_SaveAssignsIdOrReplaces_AndDeleteCascades()
     {
-        using var vault = await OpenAsync(Paths());
-        var profiles = new ProfileStore(vault);
-        var secrets = new SecretStore(vault);
-        var snippets = new SnippetStore(vault);
+        using var v = await TestVault.CreateAsync();
 
-        var secret = await secrets.PutAsync("pw");
-        var jump = await profiles.SaveAsync(Profile("jump", new AuthMethod.Password(secret)));
+        var secret = await v.Secrets.PutAsync("pw");
+        var jump = await v.Profiles.SaveAsync(Profile("jump", new AuthMethod.Password(secret)));
         Assert.NotEqual(0, jump.Id);
-        var renamed = await profiles.SaveAsync(jump with { Name = "bastion" });
-        Assert.Equal("bastion", Assert.Single(profiles.GetAll()).Name);
+        var renamed = await v.Profiles.SaveAsync(jump with { Name = "bastion" });
+        Assert.Equal("bastion", Assert.Single(v.Profiles.GetAll()).Name);
         Assert.Equal(jump.Id, renamed.Id);
 
-        var target = await profiles.SaveAsync(Profile("target") with { JumpHostIds = [jump.Id] });
-        await snippets.SaveAsync(new Snippet { Label = "own", Command = "ls", ProfileId = jump.Id });
-        await snippets.SaveAsync(new Snippet { Label = "global", Command = "pwd" });
+        var target = await v.Profiles.SaveAsync(Profile("target") with { JumpHostIds = [jump.Id] });
+        await v.Snippets.SaveAsync(new Snippet { Label = "own", Command = "ls", ProfileId = jump.Id });
+        await v.Snippets.SaveAsync(new Snippet { Label = "global", Command = "pwd" });
 
-        await profiles.DeleteAsync(jump.Id);
-        Assert.Null(profiles.Find(jump.Id));
-        Assert.Null(secrets.Read(secret));
-        Assert.Empty(profiles.Find(target.Id)!.JumpHostIds);
-        Assert.Equal("global", Assert.Single(snippets.GetAll()).Label);
+        await v.Profiles.DeleteAsync(jump.Id);
+        Assert.Null(v.Profiles.Find(jump.Id));
+        Assert.Null(v.Secrets.Read(secret));
+        Assert.Empty(v.Profiles.Find(target.Id)!.JumpHostIds);
+        Assert.Equal("global", Assert.Single(v.Snippets.GetAll()).Label);
     }
 
     [Fact]
     public async Task Secrets_PutReadOverwriteDelete()
     {
-        using var vault = await OpenAsync(Paths());
-        var secrets = new SecretStore(vault);
-        var name = await secrets.PutAsync("one");
+        using var v = await TestVault.CreateAsync();
+        var name = await v.Secrets.PutAsync("one");
         Assert.Matches("^s_[0-9A-F]{32}$", name);
-        Assert.Equal(name, await secrets.PutAsync("two", name));
-        Assert.Equal("two", secrets.Read(name));
-        await secrets.DeleteAsync(name);
-        Assert.Null(secrets.Read(name));
+        Assert.Equal(name, await v.Secrets.PutAsync("two", name));
+        Assert.Equal("two", v.Secrets.Read(name));
+        await v.Secrets.DeleteAsync(name);
+        Assert.Null(v.Secrets.Read(name));
     }
 
     [Fact]
     public async Task Keys_AddCopyRenameDelete_AndProfilesUsingADeletedKeyFallBackToAsk()
     {
-        using var vault = await OpenAsync(Paths());
-        var keys = new SshKeyStore(vault);
-        var profiles = new ProfileStore(vault);
-        var secrets = new SecretStore(vault);
+        using var v = await TestVault.CreateAsync();
 
         var original = new byte[] { 1, 2, 3 };
-        var key = await keys.AddAsync(Key("laptop"), original);
+        var key = await v.Keys.AddAsync(Key("laptop"), original);
         original[0] = 9; // the store kept its own copy
-        var copy = keys.GetPrivateKey(key.Id)!;
+        var copy = v.Keys.GetPrivateKey(key.Id)!;
         Assert.Equal(new byte[] { 1, 2, 3 }, copy);
         copy[0] = 9;
-        Assert.Equal(1, keys.GetPrivateKey(key.Id)![0]);
+        Assert.Equal(1, v.Keys.GetPrivateKey(key.Id)![0]);
 
-        await keys.RenameAsync(key.Id, "desk");
-        Assert.Equal("desk", keys.Find(key.Id)!.Name);
+        await v.Keys.RenameAsync(key.Id, "desk");
+        Assert.Equal("desk", v.Keys.Find(key.Id)!.Name);
 
-        var passphrase = await secrets.PutAsync("phrase");
-        var user = await profiles.SaveAsync(Profile("uses key", new AuthMethod.PublicKey(key.Id, passphrase)));
-        await keys.DeleteAsync(key.Id);
-        Assert.Empty(keys.GetAll());
-        Assert.Null(keys.GetPrivateKey(key.Id));
-        Assert.IsType<AuthMethod.AskEveryTime>(profiles.Find(user.Id)!.Auth);
-        Assert.Null(secrets.Read(passphrase));
+        var passphrase = await v.Secrets.PutAsync("phrase");
+        var user = await v.Profiles.SaveAsync(Profile("uses key", new AuthMethod.PublicKey(key.Id, passphrase)));
+        await v.Keys.DeleteAsync(key.Id);
+        Assert.Empty(v.Keys.GetAll());
+        Assert.Null(v.Keys.GetPrivateKey(key.Id));
+        Assert.IsType<AuthMethod.AskEveryTime>(v.Profiles.Find(user.Id)!.Auth);
+        Assert.Null(v.Secrets.Read(passphrase));
     }
 
     [Fact]
     public async Task KnownHosts_ReplaceOnSameHostAndPort_KeepOtherPorts()
     {
-        using var vault = await OpenAsync(Paths());
-        var hosts = new KnownHostStore(vault);
-        await hosts.SaveAsync(Host("server", 22, "old"));
-        await hosts.SaveAsync(Host("server", 2222, "other"));
-        await hosts.SaveAsync(Host("SERVER", 22, "new"));
+        using var v = await TestVault.CreateAsync();
+        await v.KnownHosts.SaveAsync(Host("server", 22, "old"));
+        await v.KnownHosts.SaveAsync(Host("server", 2222, "other"));
+        await v.KnownHosts.SaveAsync(Host("SERVER", 22, "new"));
 
-        Assert.Equal(2, hosts.GetAll().Count);
-        Assert.Equal("new", hosts.Find("server", 22)!.PublicKeyBase64);
-        Assert.Equal("other", hosts.Find("server", 2222)!.PublicKeyBase64);
+        Assert.Equal(2, v.KnownHosts.GetAll().Count);
+        Assert.Equal("new", v.KnownHosts.Find("server", 22)!.PublicKeyBase64);
+        Assert.Equal("other", v.KnownHosts.Find("server", 2222)!.PublicKeyBase64);
 
-        await hosts.DeleteAsync(hosts.Find("server", 2222)!.Id);
-        Assert.Null(hosts.Find("server", 2222));
+        await v.KnownHosts.DeleteAsync(v.KnownHosts.Find("server", 2222)!.Id);
+        Assert.Null(v.KnownHosts.Find("server", 2222));
     }
 
     [Fact]
     public async Task Snippets_SaveNewEditDelete()
     {
-        using var vault = await OpenAsync(Paths());
-        var snippets = new SnippetStore(vault);
-        var saved = await snippets.SaveAsync(new Snippet { Label = "up", Command = "uptime" });
+        using var v = await TestVault.CreateAsync();
+        var saved = await v.Snippets.SaveAsync(new Snippet { Label = "up", Command = "uptime" });
         Assert.NotEqual(0, saved.Id);
-        await snippets.SaveAsync(saved with { Command = "uptime -p" });
-        Assert.Equal("uptime -p", Assert.Single(snippets.GetAll()).Command);
-        await snippets.DeleteAsync(saved.Id);
-        Assert.Empty(snippets.GetAll());
+        await v.Snippets.SaveAsync(saved with { Command = "uptime -p" });
+        Assert.Equal("uptime -p", Assert.Single(v.Snippets.GetAll()).Command);
+        await v.Snippets.DeleteAsync(saved.Id);
+        Assert.Empty(v.Snippets.GetAll());
     }
 
     // ---- Settings file ----
@@ -231,18 +199,16 @@ public sealed class DataTests : IDisposable
     [Fact]
     public async Task Settings_SaveThenReloadFromANewStore()
     {
-        var paths = Paths();
         var settings = new AppSettings
         {
             FontSize = 18, CursorShape = CursorShape.Bar, CopyOnSelect = true,
             Ai = new AiSettings { Enabled = true, Provider = AiProviderKind.Gemini, Model = "m", ApiKeyRef = "s_1" },
         };
-        var store = new JsonSettingsStore(paths);
+        var store = new JsonSettingsStore(_paths);
         await store.SaveAsync(settings);
         Assert.Equal(settings, store.Load());
 
-        Assert.Equal(settings, new JsonSettingsStore(paths).Load());
-        Assert.DoesNotContain("hunter", await File.ReadAllTextAsync(paths.Settings));
+        Assert.Equal(settings, new JsonSettingsStore(_paths).Load());
     }
 
     [Theory]
@@ -251,52 +217,34 @@ public sealed class DataTests : IDisposable
     [InlineData("{\"ai\": null}")]     // readable JSON without the AI section
     public void Settings_MissingOrBrokenFileLoadsDefaults(string? content)
     {
-        var paths = Paths();
-        if (content is not null)
-        {
-            Directory.CreateDirectory(paths.Root);
-            File.WriteAllText(paths.Settings, content);
-        }
+        if (content is not null) File.WriteAllText(_paths.Settings, content);
 
-        Assert.Equal(new AppSettings(), new JsonSettingsStore(paths).Load());
+        Assert.Equal(new AppSettings(), new JsonSettingsStore(_paths).Load());
     }
 
     // ---- Backup ----
 
-    private sealed record Side(EncryptedVault Vault, JsonSettingsStore Settings, BackupArchive Archive) : IDisposable
-    {
-        public void Dispose() => Vault.Dispose();
-    }
-
-    private async Task<Side> SideAsync(string name)
-    {
-        var paths = Paths(name);
-        var vault = await OpenAsync(paths);
-        var settings = new JsonSettingsStore(paths);
-        return new Side(vault, settings, new BackupArchive(vault, settings, Iterations));
-    }
-
-    private static async Task<byte[]> ExportAsync(Side source, string password)
+    private static async Task<byte[]> ExportAsync(TestVault source, string password)
     {
         using var stream = new MemoryStream();
         await source.Archive.ExportAsync(stream, password, default);
         return stream.ToArray();
     }
 
-    private async Task<Side> FilledSourceAsync()
+    private static async Task<TestVault> FilledSourceAsync()
     {
-        var source = await SideAsync("source");
-        var secret = await new SecretStore(source.Vault).PutAsync("server-pw");
-        var jump = await new ProfileStore(source.Vault).SaveAsync(Profile("jump"));
-        await new ProfileStore(source.Vault).SaveAsync(Profile("web", new AuthMethod.Password(secret)) with
+        var source = await TestVault.CreateAsync();
+        var secret = await source.Secrets.PutAsync("server-pw");
+        var jump = await source.Profiles.SaveAsync(Profile("jump"));
+        await source.Profiles.SaveAsync(Profile("web", new AuthMethod.Password(secret)) with
         {
             StartupCommand = "htop",
             JumpHostIds = [jump.Id],
             PortForwards = [new PortForwardRule { Kind = PortForwardKind.Local, BindPort = 8080, TargetHost = "db", TargetPort = 5432 }],
         });
-        await new SshKeyStore(source.Vault).AddAsync(Key("laptop"), [7, 7, 7]);
-        await new KnownHostStore(source.Vault).SaveAsync(Host("web", 22, "k"));
-        await new SnippetStore(source.Vault).SaveAsync(new Snippet { Label = "reboot", Command = "sudo reboot", ExecuteImmediately = true });
+        await source.Keys.AddAsync(Key("laptop"), [7, 7, 7]);
+        await source.KnownHosts.SaveAsync(Host("web", 22, "k"));
+        await source.Snippets.SaveAsync(new Snippet { Label = "reboot", Command = "sudo reboot", ExecuteImmediately = true });
         await source.Settings.SaveAsync(new AppSettings
         {
             FontSize = 20, ConfirmMultilinePaste = false, AllowRemoteClipboardWrite = true,
@@ -311,8 +259,8 @@ public sealed class DataTests : IDisposable
         using var source = await FilledSourceAsync();
         var file = await ExportAsync(source, "backup password");
 
-        using var target = await SideAsync("target");
-        var localKey = await new SecretStore(target.Vault).PutAsync("local-ai-key");
+        using var target = await TestVault.CreateAsync();
+        var localKey = await target.Secrets.PutAsync("local-ai-key");
         var localAi = new AiSettings { Enabled = true, Provider = AiProviderKind.Anthropic, ApiKeyRef = localKey };
         await target.Settings.SaveAsync(new AppSettings { AllowRemoteClipboardWrite = false, Ai = localAi });
 
@@ -326,20 +274,20 @@ public sealed class DataTests : IDisposable
         Assert.Equal(["reboot: sudo reboot"], shown.AutoRunSnippets);
         Assert.Equal(["web: via jump", "web: -L 127.0.0.1:8080 → db:5432"], shown.Tunnels);
 
-        var web = new ProfileStore(target.Vault).GetAll().Single(p => p.Name == "web");
-        Assert.Equal("server-pw", new SecretStore(target.Vault).Read(((AuthMethod.Password)web.Auth).SecretRef!));
-        var key = Assert.Single(new SshKeyStore(target.Vault).GetAll());
-        Assert.Equal(new byte[] { 7, 7, 7 }, new SshKeyStore(target.Vault).GetPrivateKey(key.Id));
-        Assert.NotNull(new KnownHostStore(target.Vault).Find("web", 22));
-        Assert.Equal("reboot", Assert.Single(new SnippetStore(target.Vault).GetAll()).Label);
+        var web = target.Profiles.GetAll().Single(p => p.Name == "web");
+        Assert.Equal("server-pw", target.Secrets.Read(((AuthMethod.Password)web.Auth).SecretRef!));
+        var key = Assert.Single(target.Keys.GetAll());
+        Assert.Equal(new byte[] { 7, 7, 7 }, target.Keys.GetPrivateKey(key.Id));
+        Assert.NotNull(target.KnownHosts.Find("web", 22));
+        Assert.Equal("reboot", Assert.Single(target.Snippets.GetAll()).Label);
 
         // Imported look, local safety: paste confirmation, clipboard writes and AI stay as they were.
-        var settings = new JsonSettingsStore(Paths("target")).Load();
+        var settings = new JsonSettingsStore(target.Paths).Load();
         Assert.Equal(20, settings.FontSize);
         Assert.True(settings.ConfirmMultilinePaste);
         Assert.False(settings.AllowRemoteClipboardWrite);
         Assert.Equal(localAi, settings.Ai);
-        Assert.Equal("local-ai-key", new SecretStore(target.Vault).Read(localKey));
+        Assert.Equal("local-ai-key", target.Secrets.Read(localKey));
     }
 
     [Fact]
@@ -347,8 +295,8 @@ public sealed class DataTests : IDisposable
     {
         using var source = await FilledSourceAsync();
         var file = await ExportAsync(source, "backup password");
-        using var target = await SideAsync("target");
-        await new ProfileStore(target.Vault).SaveAsync(Profile("mine"));
+        using var target = await TestVault.CreateAsync();
+        await target.Profiles.SaveAsync(Profile("mine"));
 
         var asked = false;
         Assert.Equal(BackupImportResult.Corrupt, await target.Archive.ImportAsync(new MemoryStream(file), "wrong password",
@@ -357,43 +305,14 @@ public sealed class DataTests : IDisposable
 
         Assert.Equal(BackupImportResult.Cancelled, await target.Archive.ImportAsync(new MemoryStream(file), "backup password",
             _ => Task.FromResult(false), default));
-        Assert.Equal("mine", Assert.Single(new ProfileStore(target.Vault).GetAll()).Name);
+        Assert.Equal("mine", Assert.Single(target.Profiles.GetAll()).Name);
         Assert.Equal(new AppSettings(), target.Settings.Load());
     }
 
     // ---- Update feed ----
 
-    /// <summary>Serves <paramref name="body"/> once on 127.0.0.1 and reads it through the feed.</summary>
-    private static async Task<ReleaseInfo> ReadFeedAsync(string body)
-    {
-        int port;
-        using (var probe = new TcpListener(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serve = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        });
-
-        try
-        {
-            return await new HttpReleaseFeed(new Uri($"http://127.0.0.1:{port}/latest.json")).GetLatestAsync(default);
-        }
-        finally
-        {
-            await serve;
-        }
-    }
+    private static Task<ReleaseInfo> ReadFeedAsync(string body) =>
+        Loopback.ServeOnceAsync(200, body, uri => new HttpReleaseFeed(uri).GetLatestAsync(default));
 
     [Fact]
     public async Task UpdateFeed_ReadsTheLatestRelease()

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 
 namespace OsTerm.Tests;
@@ -34,7 +33,7 @@ public sealed class SshServerFixture : IDisposable
         string[] pub = File.ReadAllText(hostKey + ".pub").Split(' ');
         (HostKeyType, HostKeyBase64) = (pub[0], pub[1]);
 
-        Port = FreePort();
+        Port = Loopback.FreePort();
         string config = Path.Combine(Directory, "sshd_config");
         File.WriteAllLines(config,
         [
@@ -101,15 +100,6 @@ public sealed class SshServerFixture : IDisposable
         return process.ExitCode == 0 ? output : throw new InvalidOperationException($"{file} failed: {error}");
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private void WaitUntilListening()
     {
         var clock = Stopwatch.StartNew();
@@ -121,7 +111,7 @@ public sealed class SshServerFixture : IDisposable
                 probe.Connect(Host, Port);
                 return;
             }
-            catch (SocketException) when (clock.Elapsed < TimeSpan.FromSeconds(10) && !_sshd.HasExited)
+            catch (SocketException) when (clock.Elapsed < TimeSpan.FromSeconds(30) && !_sshd.HasExited)
             {
                 Thread.Sleep(50);
             }

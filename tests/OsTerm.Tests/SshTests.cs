@@ -115,8 +115,7 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         Assert.Equal(HostKeyVerdict.New, refused.Verdict);
         Assert.Equal((server.Host, server.Port, server.HostKeyType, server.HostKeyBase64),
             (refused.Key.Host, refused.Key.Port, refused.Key.KeyType, refused.Key.PublicKeyBase64));
-        string fingerprint = SshServerFixture.Run("ssh-keygen", "-lf", Path.Combine(server.Directory, "host_ed25519.pub")).Split(' ')[1];
-        Assert.Equal(fingerprint, refused.Key.FingerprintSha256);
+        Assert.Equal(Fingerprint(Path.Combine(server.Directory, "host_ed25519.pub")), refused.Key.FingerprintSha256);
 
         interaction.Known[(server.Host, server.Port)] = (refused.Key.KeyType, refused.Key.PublicKeyBase64);
         await using (await Connected(connector.ConnectAsync(request, interaction, None)))
@@ -177,7 +176,7 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         SshEndpoint endpoint = failure switch
         {
             "wrong-password" => Endpoint(Password("not-the-password")),
-            "closed-port" => Endpoint(Password(), port: FreeClosedPort()),
+            "closed-port" => Endpoint(Password(), port: Loopback.FreePort()),
             _ => Endpoint(Password(), host: "no-such-host.invalid"),
         };
 
@@ -206,7 +205,7 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         target.Start();
         using var occupied = new TcpListener(IPAddress.Loopback, 0);
         occupied.Start();
-        int bindPort = FreeClosedPort();
+        int bindPort = Loopback.FreePort();
         PortForwardRule forward = new() { Kind = PortForwardKind.Local, BindPort = bindPort, TargetHost = "127.0.0.1", TargetPort = Port(target) };
         PortForwardRule clash = new() { Kind = PortForwardKind.Local, BindPort = Port(occupied), TargetHost = "127.0.0.1", TargetPort = Port(target) };
 
@@ -267,26 +266,22 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         var ed = Assert.IsType<KeyImportResult.Success>(parser.Parse(null, File.ReadAllBytes(plain), null)).Key;
         Assert.Equal((KeyFormat.OpenSsh, KeyAlgorithm.Ed25519, 256, false, Path.GetFileName(plain)), (ed.Format, ed.Algorithm, ed.Bits, ed.IsEncrypted, ed.Name));
         Assert.Equal(File.ReadAllText(plain + ".pub").Trim(), ed.PublicKeyLine);
-        Assert.Equal(SshServerFixture.Run("ssh-keygen", "-lf", plain + ".pub").Split(' ')[1], ed.FingerprintSha256);
+        Assert.Equal(Fingerprint(plain + ".pub"), ed.FingerprintSha256);
 
         byte[] rsaBytes = File.ReadAllBytes(locked);
         Assert.IsType<KeyImportResult.NeedsPassphrase>(parser.Parse("k", rsaBytes, null));
         Assert.IsType<KeyImportResult.WrongPassphrase>(parser.Parse("k", rsaBytes, "wrong"));
         var rsa = Assert.IsType<KeyImportResult.Success>(parser.Parse("work key", rsaBytes, "key-secret")).Key;
         Assert.Equal((KeyAlgorithm.Rsa, true, "work key"), (rsa.Algorithm, rsa.IsEncrypted, rsa.Name));
-        Assert.Equal(SshServerFixture.Run("ssh-keygen", "-lf", locked + ".pub").Split(' ')[1], rsa.FingerprintSha256);
+        Assert.Equal(Fingerprint(locked + ".pub"), rsa.FingerprintSha256);
 
         Assert.IsType<KeyImportResult.Unsupported>(parser.Parse("k", Encoding.ASCII.GetBytes("not a key"), null));
     }
 
     private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
 
-    private static int FreeClosedPort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return Port(probe);
-    }
+    /// <summary>The SHA256 fingerprint as <c>ssh-keygen -lf</c> prints it.</summary>
+    private static string Fingerprint(string publicKeyFile) => SshServerFixture.Run("ssh-keygen", "-lf", publicKeyFile).Split(' ')[1];
 
     /// <summary>Reports on the caller's thread, unlike <see cref="Progress{T}"/>.</summary>
     private sealed class SyncProgress(Action<long> report) : IProgress<long>

@@ -77,7 +77,7 @@ internal sealed class Hop : IDisposable
                 new PasswordAuthenticationMethod(user, password.Value),
                 Interactive(user, prompt => prompt.IsEchoed ? "" : password.Value),
             ],
-            SshCredentials.PrivateKey when _key is not null => [new PrivateKeyAuthenticationMethod(user, _key)],
+            SshCredentials.PrivateKey => [new PrivateKeyAuthenticationMethod(user, _key!)],
             _ => [AskingInteractive(user, cancellationToken)],
         };
         return new ConnectionInfo(_dialHost, _dialPort, user, methods) { Timeout = _timeout };

@@ -11,10 +11,6 @@ public readonly record struct TextPosition(long Line, int Column) : IComparable<
     public int CompareTo(TextPosition other)
         => Line != other.Line ? Line.CompareTo(other.Line) : Column.CompareTo(other.Column);
 
-    public static bool operator <(TextPosition a, TextPosition b) => a.CompareTo(b) < 0;
-
-    public static bool operator >(TextPosition a, TextPosition b) => a.CompareTo(b) > 0;
-
     public static bool operator <=(TextPosition a, TextPosition b) => a.CompareTo(b) <= 0;
 
     public static bool operator >=(TextPosition a, TextPosition b) => a.CompareTo(b) >= 0;

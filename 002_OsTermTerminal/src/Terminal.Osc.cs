@@ -1,6 +1,7 @@
-namespace OsTerm.Terminal;
-
 using System.Text;
+using OsTerm.Terminal.Parsing;
+
+namespace OsTerm.Terminal;
 
 public sealed partial class Terminal
 {
@@ -8,7 +9,7 @@ public sealed partial class Terminal
     /// OSC: 0/2 title, 4 palette, 7 working directory, 8 hyperlink, 9 and 777 notifications,
     /// 10/11/12 default colours, 52 clipboard write. Replies are 7-bit and end in ST.
     /// </summary>
-    void Parsing.IVtParserHandler.OscDispatch(ReadOnlySpan<ReadOnlyMemory<byte>> parameters)
+    void IVtParserHandler.OscDispatch(ReadOnlySpan<ReadOnlyMemory<byte>> parameters)
     {
         _hasLastCell = false;
         if (parameters.Length == 0 || !TryParseInt(parameters[0].Span, out var command))

@@ -1,6 +1,6 @@
-namespace OsTerm.Terminal;
-
 using OsTerm.Terminal.Buffer;
+
+namespace OsTerm.Terminal;
 
 /// <summary>
 /// A copy of what the view shows, taken under the session lock by

@@ -1,6 +1,6 @@
-namespace OsTerm.Terminal.Text;
-
 using Wcwidth;
+
+namespace OsTerm.Terminal.Text;
 
 /// <summary>
 /// Cell widths and the emoji properties Terminal needs to join clusters. Widths come from the

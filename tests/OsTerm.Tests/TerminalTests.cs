@@ -40,7 +40,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Real_shell_session_with_colours_and_a_pager_reads_back()
+    public void RealShellSessionWithColoursAndAPagerReadsBack()
     {
         // Bytes as bash and less wrote them to a pty (TERM=xterm-256color), trimmed to 3 pager lines.
         var t = Feed(Make(40, 6),
@@ -61,7 +61,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Prints_wraps_moves_and_erases()
+    public void PrintsWrapsMovesAndErases()
     {
         var t = Feed(Make(10, 3), "abcdefghijKL");
         Assert.Equal("abcdefghijKL", t.GetRecentText(5)); // a soft wrap joins without a newline
@@ -75,7 +75,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Full_screen_scroll_feeds_scrollback_but_a_region_scroll_does_not()
+    public void FullScreenScrollFeedsScrollbackButARegionScrollDoesNot()
     {
         var t = Feed(Make(10, 3), "1\r\n2\r\n3\r\n4");
         Assert.Equal(1, t.ScrollbackCount);
@@ -94,7 +94,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Alternate_screen_and_saved_cursors_are_kept_per_screen()
+    public void AlternateScreenAndSavedCursorsAreKeptPerScreen()
     {
         var t = Feed(Make(), "prompt");
         Feed(t, "\e[?1049h\e[3;3Hfull\e[1;1H\e7");
@@ -121,7 +121,7 @@ public sealed class TerminalTests
     [InlineData("👍🏽", 2)]             // a skin tone joins a pictograph
     [InlineData("👨\u200D💻", 2)]       // a ZWJ sequence stays one cell
     [InlineData("🇩🇪🇫", 3)]            // a third indicator does not pair with a flag
-    public void Wide_and_joined_characters_take_their_cells(string text, int columns)
+    public void WideAndJoinedCharactersTakeTheirCells(string text, int columns)
     {
         var t = Feed(Make(), text);
         Assert.Equal(columns, t.CursorColumn);
@@ -129,7 +129,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Osc_title_directory_notifications_and_clipboard_reach_the_host()
+    public void OscTitleDirectoryNotificationsAndClipboardReachTheHost()
     {
         var clip = Convert.ToBase64String(Encoding.UTF8.GetBytes("copied ü"));
         Feed(Make(), "\e]2;a;b\a\e]0;t\e\\\e]7;file://host/home/me%20x\a"
@@ -141,7 +141,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Osc_colour_queries_reply_and_reset_returns_to_the_loaded_scheme()
+    public void OscColourQueriesReplyAndResetReturnsToTheLoadedScheme()
     {
         var t = Make();
         uint[] ansi = [0xFF000000, 0xFFAA0000, .. Enumerable.Repeat(0xFF808080u, 14)];
@@ -162,7 +162,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Osc8_links_mark_cells_and_plain_urls_are_found_by_position()
+    public void Osc8LinksMarkCellsAndPlainUrlsAreFoundByPosition()
     {
         var t = Feed(Make(60, 3), "\e]8;id=1;https://x.test/a;b\e\\link\e]8;;\e\\ see https://example.com/p?q=(1)).");
         var cells = Snap(t).Lines[0].Cells;
@@ -175,7 +175,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Selection_by_word_line_and_drag_reads_back_text()
+    public void SelectionByWordLineAndDragReadsBackText()
     {
         var t = Feed(Make(20, 3), "one two(three)\r\nsecond line");
         var first = t.ViewRowToLine(0);
@@ -198,7 +198,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Find_walks_matches_forward_and_backward_through_history()
+    public void FindWalksMatchesForwardAndBackwardThroughHistory()
     {
         var t = Feed(Make(20, 2), "Foo a\r\nb foo\r\nfoo c");
         Assert.Equal(1, t.ScrollbackCount);
@@ -214,7 +214,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Resize_keeps_content_through_scrollback()
+    public void ResizeKeepsContentThroughScrollback()
     {
         var t = Feed(Make(10, 4), "a\r\nb\r\nc\r\nd");
         t.Resize(6, 2);
@@ -227,7 +227,7 @@ public sealed class TerminalTests
     }
 
     [Fact]
-    public void Key_paste_and_mouse_encoders_produce_the_wire_bytes()
+    public void KeyPasteAndMouseEncodersProduceTheWireBytes()
     {
         var plain = new KeyboardModes(false, false, 0);
         Assert.Equal("\e[A", KeyEncoder.EncodeKey(TerminalKey.Up, KeyModifiers.None, plain));

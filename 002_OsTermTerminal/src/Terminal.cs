@@ -2555,9 +2555,7 @@ public sealed partial class Terminal : IVtParserHandler
     {
         var columns = new List<int>();
         var text = LineTextWithColumns(position.Line, columns);
-        // The pattern stops at whitespace and the delimiters that commonly wrap a URL in prose;
-        // trailing punctuation that is almost never part of the URL is trimmed after.
-        foreach (Match match in UrlDetection.UriRegex().Matches(text))
+        foreach (Match match in UrlPattern().Matches(text))
         {
             var url = TrimUrl(match.Value);
             // Trimming removes characters only from the end, so the match start is unchanged and
@@ -2572,6 +2570,14 @@ public sealed partial class Terminal : IVtParserHandler
 
         return null;
     }
+
+    // Greedy match, stopping at whitespace and the delimiters that commonly wrap
+    // a URL in prose; trailing punctuation that is almost never part of the URL
+    // is trimmed after.
+    [GeneratedRegex("""
+        \bhttps?://[^\s"'<>`|│]+
+        """, RegexOptions.CultureInvariant)]
+    private static partial Regex UrlPattern();
 
     private static string TrimUrl(string url)
     {

@@ -11,5 +11,5 @@ public static partial class UrlDetection
     /// обратная кавычка, <c>|</c> и <c>│</c> (U+2502).
     /// </summary>
     [GeneratedRegex(@"\bhttps?://[^\s""'<>`|│]+", RegexOptions.CultureInvariant)]
-    internal static partial Regex UriRegex();
+    private static partial Regex UriRegex();
 }

@@ -310,12 +310,12 @@ sealed class MainWindow : Window
             });
         }
 
-        // A header is emitted each time Group changes. Profiles of one group share a single header
-        // only if List returns them next to each other. An empty group gets no header.
+        // A header is emitted each time Group changes, ignoring case as List sorts them, so groups
+        // that differ only in case share one header. An empty group gets no header.
         string? group = null;
         foreach (ConnectionProfile profile in profiles)
         {
-            if (profile.Group != group)
+            if (!string.Equals(profile.Group, group, StringComparison.CurrentCultureIgnoreCase))
             {
                 group = profile.Group;
                 if (group.Length > 0) _connectionList.Children.Add(Ui.SectionHeader(group));

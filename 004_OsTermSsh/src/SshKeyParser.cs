@@ -20,7 +20,9 @@ public sealed class SshKeyParser(TimeProvider clock) : ISshKeyParser
         {
             file = new PrivateKeyFile(new MemoryStream(data), null);
         }
-        catch (SshPassPhraseNullOrEmptyException)
+        // Without a passphrase SSH.NET fails an encrypted PKCS#8 key with a cipher error, not as a missing passphrase.
+        catch (Exception ex) when (ex is SshPassPhraseNullOrEmptyException
+            || Encoding.ASCII.GetString(data).Contains("BEGIN ENCRYPTED PRIVATE KEY", StringComparison.Ordinal))
         {
             if (string.IsNullOrEmpty(passphrase))
             {

@@ -120,11 +120,13 @@ internal sealed class SshShellConnection : ITerminalConnection
     }
 
     /// <summary>
-    /// This only records why. The stream ends through Read, not here.
+    /// Records why, then closes the stream: after a session error SSH.NET's blocked Read never
+    /// returns by itself, so closing it is what lets Read end with this reason.
     /// </summary>
     internal void MarkLost(string reason)
     {
         _lostReason ??= reason;
+        _stream.Dispose();
     }
 
     public void Dispose()

@@ -60,6 +60,8 @@ public abstract class AiChatClient : IAiChatClient
         await using var events = SseParser.Create(stream).EnumerateAsync(cancellationToken).GetAsyncEnumerator(cancellationToken);
         while (await Guard(() => events.MoveNextAsync().AsTask(), cancellationToken).ConfigureAwait(false))
         {
+            // Events already buffered come without a look at the token, so a Stop is checked before each piece.
+            cancellationToken.ThrowIfCancellationRequested();
             // OpenAI's form ends with a literal [DONE] rather than JSON.
             if (events.Current.Data == "[DONE]") yield break;
             var text = TextOf(Parse(events.Current.Data));

@@ -1,4 +1,4 @@
-// STAND-IN, not part of OSTerm: the AI providers' HTTP APIs cannot be reached here, so this serves their three
+// STAND-IN, not part of OSTerm: the AI providers' HTTP APIs need the network and a key, so this serves their three
 // wire forms on 127.0.0.1 — Anthropic Messages (/v1/messages), OpenAI chat completions (/v1/chat/completions),
 // Gemini (/v1beta/models/{model}:streamGenerateContent) — each with its model list (/v1/models, /v1beta/models).
 // The streamed answer is made from the request: it quotes the last user message, puts that message's last line
@@ -82,13 +82,13 @@ public sealed class AiServer : IDisposable
                         ?? (auth?.StartsWith("Bearer ") == true ? auth[7..] : null);
             if (_key is not null && given != _key)
             {
-                await WriteJsonAsync(response, 401, Error("authentication_error", "Invalid API key."));
+                await WriteJsonAsync(response, 401, Error("Invalid API key."));
             }
             else if (request.HttpMethod == "GET" && path == "/v1/models")
             {
                 // One body that fits both forms: OpenAI's and Anthropic's lists are both data[].id.
-                var data = new JsonArray(_models.Select(m => (JsonNode)new JsonObject { ["id"] = m, ["object"] = "model", ["type"] = "model", ["display_name"] = m }).ToArray());
-                await WriteJsonAsync(response, 200, new JsonObject { ["object"] = "list", ["data"] = data, ["has_more"] = false }.ToJsonString());
+                var data = new JsonArray(_models.Select(m => (JsonNode)new JsonObject { ["id"] = m }).ToArray());
+                await WriteJsonAsync(response, 200, new JsonObject { ["data"] = data }.ToJsonString());
             }
             else if (request.HttpMethod == "GET" && path == "/v1beta/models")
             {
@@ -106,12 +106,12 @@ public sealed class AiServer : IDisposable
             }
             else
             {
-                await WriteJsonAsync(response, 404, Error("not_found_error", "No such path: " + path));
+                await WriteJsonAsync(response, 404, Error("No such path: " + path));
             }
         }
         catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException)
         {
-            await WriteJsonAsync(response, 400, Error("invalid_request_error", e.Message));
+            await WriteJsonAsync(response, 400, Error(e.Message));
         }
         finally
         {
@@ -158,28 +158,26 @@ public sealed class AiServer : IDisposable
         {
             var evt = path switch
             {
-                "/v1/messages" => "event: content_block_delta\ndata: " + new JsonObject
+                "/v1/messages" => "data: " + new JsonObject
                 {
-                    ["type"] = "content_block_delta", ["index"] = 0,
-                    ["delta"] = new JsonObject { ["type"] = "text_delta", ["text"] = piece },
+                    ["delta"] = new JsonObject { ["text"] = piece },
                 }.ToJsonString(),
                 "/v1/chat/completions" => "data: " + new JsonObject
                 {
-                    ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = new JsonObject { ["content"] = piece } }),
+                    ["choices"] = new JsonArray(new JsonObject { ["delta"] = new JsonObject { ["content"] = piece } }),
                 }.ToJsonString(),
                 _ => "data: " + new JsonObject
                 {
                     ["candidates"] = new JsonArray(new JsonObject
                     {
-                        ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["text"] = piece }) },
+                        ["content"] = new JsonObject { ["parts"] = new JsonArray(new JsonObject { ["text"] = piece }) },
                     }),
                 }.ToJsonString(),
             };
             await SendAsync(output, evt);
         }
 
-        if (path == "/v1/messages") await SendAsync(output, "event: message_stop\ndata: {\"type\":\"message_stop\"}");
-        else if (path == "/v1/chat/completions") await SendAsync(output, "data: [DONE]");
+        if (path == "/v1/chat/completions") await SendAsync(output, "data: [DONE]");
     }
 
     private static async Task SendAsync(Stream output, string evt)
@@ -195,7 +193,7 @@ public sealed class AiServer : IDisposable
         await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
     }
 
-    /// <summary>Anthropic's error shape; OpenAI's and Gemini's also keep the text in error.message.</summary>
-    private static string Error(string type, string message) =>
-        new JsonObject { ["type"] = "error", ["error"] = new JsonObject { ["type"] = type, ["message"] = message } }.ToJsonString();
+    /// <summary>All three providers keep the text in error.message, the only part the clients read.</summary>
+    private static string Error(string message) =>
+        new JsonObject { ["error"] = new JsonObject { ["message"] = message } }.ToJsonString();
 }

@@ -1,7 +1,8 @@
 // Compile-only stand-in for Microsoft.Graphics.Win2D, the Direct2D renderer the terminal view draws
-// with. Win2D is not served here and WinUI cannot run here, so off Windows OsTerm.App compiles these
+// with. Win2D is a Windows-only package and WinUI cannot run on Linux, so off Windows OsTerm.App compiles these
 // declarations instead of the package; they hold exactly the types and members TerminalRenderer and
-// TerminalView call, and every body throws. On Windows the csproj takes the real package.
+// TerminalView call. Dispose does nothing, the get/set properties only hold their value and the events are
+// never raised; every other public member throws. On Windows the csproj takes the real package.
 using System.Numerics;
 using Windows.Foundation;
 using Windows.UI;

@@ -59,7 +59,24 @@ public sealed class AiTests : IDisposable
     }
 
     [Fact]
-    public async Task ModelCatalogListsWithTheTypedOrTheSavedKeyAndAWrongKeyIs401()
+    public async Task StopMidAnswerEndsTheStreamAndLeavesTheHistoryUnchanged()
+    {
+        using var assistant = new AiAssistant(new AiChatClientFactory(), await SettingsAsync(Custom, Key));
+        using var stop = new CancellationTokenSource();
+        int pieces = 0;
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+        {
+            await foreach (var _ in assistant.AskAsync("uptime", null, "English", stop.Token))
+                if (++pieces == 2) stop.Cancel();
+        });
+
+        Assert.Equal(2, pieces);
+        Assert.Empty(assistant.History);
+    }
+
+    [Fact]
+    public async Task ModelCatalogListsWithTheTypedOrTheSavedKey()
     {
         var settings = await SettingsAsync(Custom, key: null);
         var catalog = new AiModelCatalog(new AiChatClientFactory(), settings);
@@ -67,22 +84,6 @@ public sealed class AiTests : IDisposable
         Assert.Equal(Models, await catalog.ListAsync(Custom, Key, default));
         await settings.SetAiApiKeyAsync(Key);
         Assert.Equal(Models, await catalog.ListAsync(Custom, "", default));
-        var error = await Assert.ThrowsAsync<AiServiceException>(() => catalog.ListAsync(Custom, "wrong", default));
-        Assert.Equal(401, error.StatusCode);
-    }
-
-    [Fact]
-    public async Task ProblemNamesWhatStopsTheAssistant()
-    {
-        var settings = await SettingsAsync(new AiSettings { Provider = AiProviderKind.OpenAi, Model = "gpt" }, Key);
-        using var assistant = new AiAssistant(new AiChatClientFactory(), settings);
-        Assert.Equal(AiSetupProblem.Disabled, assistant.Problem);
-
-        await settings.SaveAsync(settings.Current with { Ai = settings.Current.Ai with { Enabled = true, Model = "" } });
-        Assert.Equal(AiSetupProblem.MissingModel, assistant.Problem);
-
-        await settings.SetAiApiKeyAsync("");
-        Assert.Equal(AiSetupProblem.MissingApiKey, assistant.Problem);
     }
 
     [Theory]

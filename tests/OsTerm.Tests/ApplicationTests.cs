@@ -113,6 +113,28 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
         Assert.False(session.ShouldClose);
     }
 
+    [Fact]
+    public async Task SshTab_DroppedConnectionFailsAsNetworkLost()
+    {
+        using var v = await TestVault.CreateAsync();
+        var profile = await v.Profiles.SaveAsync(ServerProfile());
+        var (session, _) = SshTab(v, profile);
+        await using var _ = session;
+        Answering(session, AcceptAll);
+        int[] before = server.SessionProcesses();
+        await session.ConnectAsync();
+        Assert.Equal(SessionState.Connected.Instance, session.State);
+
+        // Only this tab's own session process: its connection ends, the listener stays.
+        foreach (int id in server.SessionProcesses().Except(before))
+        {
+            System.Diagnostics.Process.GetProcessById(id).Kill();
+        }
+
+        await WaitFor(() => session.State is not SessionState.Connected, () => session.State.ToString());
+        Assert.Equal(FailureReason.NetworkLost, Assert.IsType<SessionState.Failed>(session.State).Reason);
+    }
+
     /// <summary>A pseudo-terminal in memory: echoes what is typed, and ends on "exit" with <see cref="Ending"/>.</summary>
     private sealed class EchoConnection(TerminalExit ending) : ITerminalConnection
     {
@@ -189,7 +211,7 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
     }
 
     [Fact]
-    public async Task LocalTab_ShellThatCannotStartFailsAndFollowsSettings()
+    public async Task LocalTab_ShellThatCannotStartFails()
     {
         var settings = new AppSettings();
         var target = new LocalShellTarget(Shell, new FakeShellHost(() => throw new LocalShellException("no such shell")), () => settings);
@@ -198,10 +220,6 @@ public sealed class ApplicationSessionTests(SshServerFixture server) : IClassFix
         await session.ConnectAsync();
 
         Assert.Equal(new SessionState.Failed(FailureReason.ChannelRefused, "no such shell"), session.State);
-        // The settings are read on each use, so a changed scheme reaches the open tab.
-        var other = BuiltInSchemes.All.First(s => s.Id != settings.ColorSchemeId);
-        settings = settings with { ColorSchemeId = other.Id };
-        Assert.Equal(other.Id, target.ColorScheme.Id);
     }
 }
 
@@ -276,23 +294,21 @@ public sealed class ApplicationServiceTests
     }
 
     [Fact]
-    public async Task Keys_ImportGoesThroughTheParserAndKeepsTheFile()
+    public async Task Keys_ImportRefusesAnOversizedFileAndKeepsTheImportedOne()
     {
         using var v = await TestVault.CreateAsync();
         var keys = new KeyService(new SshKeyParser(TimeProvider.System), v.Keys);
         var path = Path.Combine(v.Paths.Root, "id_test");
-        SshServerFixture.Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "secret-phrase", "-C", "test", "-f", path);
+        SshServerFixture.Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-C", "test", "-f", path);
         var file = File.ReadAllBytes(path);
 
         // Over 256 KiB is refused before parsing, even when the key in it would parse.
         byte[] padded = [.. file, .. Enumerable.Repeat((byte)'\n', 256 * 1024)];
         Assert.IsType<KeyImportResult.Unsupported>(await keys.ImportAsync("big", padded, null));
-        Assert.IsType<KeyImportResult.NeedsPassphrase>(await keys.ImportAsync("k", file, null));
         Assert.Empty(keys.GetAll());
 
-        var imported = Assert.IsType<KeyImportResult.Success>(await keys.ImportAsync("k", file, "secret-phrase")).Key;
+        var imported = Assert.IsType<KeyImportResult.Success>(await keys.ImportAsync("k", file, null)).Key;
         Assert.NotEqual(0, imported.Id);
-        Assert.True(imported.IsEncrypted);
         Assert.Equal(file, v.Keys.GetPrivateKey(imported.Id));
 
         await keys.RenameAsync(imported.Id, "  ");

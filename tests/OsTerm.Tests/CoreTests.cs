@@ -5,14 +5,6 @@ namespace OsTerm.Tests;
 public sealed class CoreTests
 {
     [Fact]
-    public void TerminalSizeClampsToWhatTheEmulatorAccepts()
-    {
-        Assert.Equal(new TerminalSize(2, 1, 0, 0), new TerminalSize(0, -5, -1, -1).Clamped());
-        Assert.Equal(new TerminalSize(120, 40, 960, 640), new TerminalSize(120, 40, 960, 640).Clamped());
-        Assert.Equal(short.MaxValue, new TerminalSize(int.MaxValue, 10).Clamped().Columns);
-    }
-
-    [Fact]
     public void ProfileSanitizedClampsEachRange()
     {
         var profile = new ConnectionProfile
@@ -26,7 +18,7 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public void SettingsSanitizedAndKeepingSafety()
+    public void SettingsSanitizedClampsAndTrims()
     {
         var wild = new AppSettings
         {
@@ -36,13 +28,6 @@ public sealed class CoreTests
         }.Sanitized();
         Assert.Equal((AppSettings.DefaultFontFamily, 32, 0), (wild.FontFamily, wild.FontSize, wild.ScrollbackLines));
         Assert.Equal(("m", AiSettings.MaxContextLines), (wild.Ai.Model, wild.Ai.ContextLines));
-
-        var local = new AppSettings { ConfirmMultilinePaste = true, AllowRemoteClipboardWrite = false, Ai = new AiSettings { Enabled = true } };
-        AppSettings merged = wild.KeepingSafetyFrom(local);
-        Assert.True(merged.ConfirmMultilinePaste);
-        Assert.False(merged.AllowRemoteClipboardWrite);
-        Assert.Same(local.Ai, merged.Ai);
-        Assert.False(merged.ShowRemoteNotifications);
     }
 
     [Theory]

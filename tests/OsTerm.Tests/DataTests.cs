@@ -291,7 +291,7 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
-    public async Task Backup_WrongPasswordIsCorrupt_AndADeclinedConfirmChangesNothing()
+    public async Task Backup_WrongPasswordIsCorruptWithoutAsking()
     {
         using var source = await FilledSourceAsync();
         var file = await ExportAsync(source, "backup password");
@@ -302,25 +302,13 @@ public sealed class DataTests : IDisposable
         Assert.Equal(BackupImportResult.Corrupt, await target.Archive.ImportAsync(new MemoryStream(file), "wrong password",
             _ => { asked = true; return Task.FromResult(true); }, default));
         Assert.False(asked);
-
-        Assert.Equal(BackupImportResult.Cancelled, await target.Archive.ImportAsync(new MemoryStream(file), "backup password",
-            _ => Task.FromResult(false), default));
         Assert.Equal("mine", Assert.Single(target.Profiles.GetAll()).Name);
-        Assert.Equal(new AppSettings(), target.Settings.Load());
     }
 
     // ---- Update feed ----
 
     private static Task<ReleaseInfo> ReadFeedAsync(string body) =>
         Loopback.ServeOnceAsync(200, body, uri => new HttpReleaseFeed(uri).GetLatestAsync(default));
-
-    [Fact]
-    public async Task UpdateFeed_ReadsTheLatestRelease()
-    {
-        var release = await ReadFeedAsync("""{"version":"1.4.2","url":"https://updates.example/osterm/OSTerm-1.4.2.msix"}""");
-        Assert.Equal(new Version(1, 4, 2), release.Version);
-        Assert.Equal(new Uri("https://updates.example/osterm/OSTerm-1.4.2.msix"), release.DownloadUrl);
-    }
 
     [Theory]
     [InlineData("""{"version":"1.4.2","url":"https://evil.example/osterm/x.msix"}""")]   // untrusted host

@@ -86,6 +86,15 @@ public sealed class SshServerFixture : IDisposable
         return path;
     }
 
+    /// <summary>The ids of the session processes, one per logged-in connection: each is the child of the monitor the listener forked.</summary>
+    public int[] SessionProcesses()
+    {
+        var parents = Run("ps", "-e", "-o", "pid=,ppid=").Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray())
+            .ToDictionary(ids => ids[0], ids => ids[1]);
+        return [.. parents.Keys.Where(id => parents.GetValueOrDefault(parents[id]) == _sshd.Id)];
+    }
+
     /// <summary>Runs a tool to its end and returns its output; a failing tool fails the test.</summary>
     public static string Run(string file, params string[] args)
     {

@@ -128,14 +128,14 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
     }
 
     [Theory]
-    [InlineData("ed25519", "", "")]
-    [InlineData("rsa", "key-secret", "key-secret")]
-    [InlineData("rsa", "key-secret", "wrong")]
-    public async Task KeyLogin_WithAndWithoutPassphrase_AndAWrongPassphraseIsAnUnreadableKey(string type, string passphrase, string given)
+    [InlineData("key-secret")]
+    [InlineData("wrong")]
+    public async Task KeyLogin_WithItsPassphrase_AndAWrongPassphraseIsAnUnreadableKey(string given)
     {
-        string path = server.CreateKey($"user_{type}_{Guid.NewGuid():N}", type, passphrase);
+        const string passphrase = "key-secret";
+        string path = server.CreateKey($"user_rsa_{Guid.NewGuid():N}", "rsa", passphrase);
         server.Authorize(File.ReadAllText(path + ".pub"));
-        var credentials = new SshCredentials.PrivateKey(File.ReadAllBytes(path), given == "" ? null : given);
+        var credentials = new SshCredentials.PrivateKey(File.ReadAllBytes(path), given);
 
         SshConnectOutcome outcome = await new SshConnector().ConnectAsync(Request(Endpoint(credentials)), Trusting(), None);
 
@@ -236,20 +236,24 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         string folder = RemotePath.Join(sftp.HomeDirectory, "sftp-" + Guid.NewGuid().ToString("N"));
         await sftp.CreateDirectoryAsync(folder, None);
         byte[] content = Encoding.UTF8.GetBytes("hello over sftp");
-        long reported = 0;
-        await sftp.UploadAsync(new MemoryStream(content), RemotePath.Join(folder, "a.txt"), new SyncProgress(n => reported = n), None);
-        Assert.Equal(content.Length, reported);
+        await sftp.UploadAsync(new MemoryStream(content), RemotePath.Join(folder, "a.txt"), None);
         await sftp.RenameAsync(RemotePath.Join(folder, "a.txt"), RemotePath.Join(folder, "b.txt"), None);
 
         RemoteFile file = Assert.Single(await sftp.ListAsync(folder, None));
         Assert.Equal(("b.txt", RemotePath.Join(folder, "b.txt"), false, (long)content.Length), (file.Name, file.Path, file.IsDirectory, file.SizeBytes));
         Assert.Matches("^-rw-", file.PermissionString);
         var downloaded = new MemoryStream();
-        await sftp.DownloadAsync(file.Path, downloaded, null, None);
+        await sftp.DownloadAsync(file.Path, downloaded, None);
         Assert.Equal(content, downloaded.ToArray());
 
-        RemoteFile dir = Assert.Single(await sftp.ListAsync(sftp.HomeDirectory, None), f => f.Path == folder);
+        // The server is this machine, so the link is made beside the folder it points to.
+        string link = folder + "-link";
+        File.CreateSymbolicLink(link, folder);
+        IReadOnlyList<RemoteFile> home = await sftp.ListAsync(sftp.HomeDirectory, None);
+        File.Delete(link);
+        RemoteFile dir = Assert.Single(home, f => f.Path == folder);
         Assert.True(dir.IsDirectory);
+        Assert.True(Assert.Single(home, f => f.Path == link) is { IsDirectory: true, IsSymlink: true });
         await Assert.ThrowsAsync<RemoteOperationException>(() => sftp.DeleteAsync(dir, None));   // not empty yet
         await sftp.DeleteAsync(file, None);
         await sftp.DeleteAsync(dir, None);
@@ -275,6 +279,13 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         Assert.Equal((KeyAlgorithm.Rsa, true, "work key"), (rsa.Algorithm, rsa.IsEncrypted, rsa.Name));
         Assert.Equal(Fingerprint(locked + ".pub"), rsa.FingerprintSha256);
 
+        string pkcs8 = Path.Combine(server.Directory, $"parse_pkcs8_{Guid.NewGuid():N}");
+        SshServerFixture.Run("ssh-keygen", "-q", "-t", "rsa", "-m", "PKCS8", "-N", "key-secret", "-f", pkcs8);
+        byte[] pkcs8Bytes = File.ReadAllBytes(pkcs8);
+        Assert.IsType<KeyImportResult.NeedsPassphrase>(parser.Parse("k", pkcs8Bytes, null));
+        Assert.IsType<KeyImportResult.WrongPassphrase>(parser.Parse("k", pkcs8Bytes, "wrong"));
+        Assert.Equal(KeyFormat.Pkcs8, Assert.IsType<KeyImportResult.Success>(parser.Parse("k", pkcs8Bytes, "key-secret")).Key.Format);
+
         Assert.IsType<KeyImportResult.Unsupported>(parser.Parse("k", Encoding.ASCII.GetBytes("not a key"), null));
     }
 
@@ -282,10 +293,4 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
 
     /// <summary>The SHA256 fingerprint as <c>ssh-keygen -lf</c> prints it.</summary>
     private static string Fingerprint(string publicKeyFile) => SshServerFixture.Run("ssh-keygen", "-lf", publicKeyFile).Split(' ')[1];
-
-    /// <summary>Reports on the caller's thread, unlike <see cref="Progress{T}"/>.</summary>
-    private sealed class SyncProgress(Action<long> report) : IProgress<long>
-    {
-        public void Report(long value) => report(value);
-    }
 }

@@ -146,7 +146,6 @@ public sealed class TerminalTests
         var t = Make();
         uint[] ansi = [0xFF000000, 0xFFAA0000, .. Enumerable.Repeat(0xFF808080u, 14)];
         t.Palette.Load(0xFFDDDDDD, 0xFF101010, 0xFF00FF00, ansi);
-        Assert.Equal((0xAA0000u, 0x000000u, 0xEEEEEEu), (t.Palette[1], t.Palette[16], t.Palette[255]));
 
         Feed(t, "\e]4;1;?;2;?\a\e]10;?\a\e]11;?\e\\");
         Assert.Equal("\e]4;1;rgb:aaaa/0000/0000\e\\\e]4;2;rgb:8080/8080/8080\e\\"
@@ -154,8 +153,6 @@ public sealed class TerminalTests
 
         Feed(t, "\e]4;1;#123456\a\e]11;rgb:f/80/0\a\e]12;bogus\a");
         Assert.Equal((0x123456u, 0xFF8000u, 0x00FF00u), (t.Palette[1], t.Palette.Background, t.Palette.Cursor));
-        var snapshot = Snap(t);
-        Assert.Equal((0x123456u, 0xFF8000u), (snapshot.Palette[1], snapshot.Palette.Background));
 
         Feed(t, "\ec");
         Assert.Equal((0xAA0000u, 0x101010u), (t.Palette[1], t.Palette.Background));

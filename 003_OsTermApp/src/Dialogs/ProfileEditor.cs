@@ -335,6 +335,7 @@ internal sealed class ProfileEditor
         {
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         void Place(FrameworkElement element, int r, int c)
         {
@@ -359,7 +360,7 @@ internal sealed class ProfileEditor
             // entry.
             _forwardRows.Remove(entry);
         };
-        row.Children.Add(remove);
+        Place(remove, 0, 5);
 
         // 動的は接続先を SOCKS のクライアントが決めるので、送り先(TargetHost/TargetPort)を使わない。行から隠して迷わせない。
         void ApplyKind()

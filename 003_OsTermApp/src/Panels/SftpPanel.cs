@@ -22,6 +22,7 @@ internal sealed class SftpPanel : SidePanel, IDisposable
     private readonly StackPanel _list = new() { Spacing = 2, Padding = new Thickness(8, 0, 8, 8) };
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Opacity = 0.8, Margin = new Thickness(16, 4, 16, 8) };
     private ISftpBrowser? _browser;
+    private bool _showsError;
     private string _directory = "/";
 
     public SftpPanel(Func<CancellationToken, Task<ISftpBrowser?>> open, string? startDirectory,
@@ -67,7 +68,8 @@ internal sealed class SftpPanel : SidePanel, IDisposable
         _status.Text = Strings.SftpOpening;
         ISftpBrowser? browser;
         try { browser = await open(_closing.Token); }
-        catch (OperationCanceledException) { return; }
+        catch (OperationCanceledException) when (_closing.IsCancellationRequested) { return; }
+        catch (OperationCanceledException) { _status.Text = Strings.FailureCancelled; return; }
         catch (RemoteOperationException ex) { _status.Text = ex.Message; return; }
         if (browser is null) { _status.Text = Strings.SftpSshOnly; return; }
         // The panel may have closed while the channel was opening; nobody else would close it then.
@@ -130,8 +132,12 @@ internal sealed class SftpPanel : SidePanel, IDisposable
 
         MenuFlyout menu = new();
         if (!file.IsDirectory) Item(Strings.Download, () => DownloadAsync(file));
-        Item(Strings.Rename, () => RenameAsync(file));
-        Item(Strings.Delete, () => DeleteAsync(file));
+        // SSH.NET resolves every path through its target, so a link would rename or delete that instead.
+        if (!file.IsSymlink)
+        {
+            Item(Strings.Rename, () => RenameAsync(file));
+            Item(Strings.Delete, () => DeleteAsync(file));
+        }
         Button more = Ui.IconButton(Icons.MoreVertical(16), Strings.More, () => { }, 32);
         more.Flyout = menu;
         more.VerticalAlignment = VerticalAlignment.Center;
@@ -180,7 +186,7 @@ internal sealed class SftpPanel : SidePanel, IDisposable
         if (await TransferAsync(async b =>
             {
                 await using var source = await local.OpenStreamForReadAsync();
-                await b.UploadAsync(source, target, null, _closing.Token);
+                await b.UploadAsync(source, target, _closing.Token);
             }))
             await ShowAsync(_directory);
     }
@@ -195,7 +201,7 @@ internal sealed class SftpPanel : SidePanel, IDisposable
         {
             await using var destination = await local.OpenStreamForWriteAsync();
             destination.SetLength(0);
-            await b.DownloadAsync(file.Path, destination, null, _closing.Token);
+            await b.DownloadAsync(file.Path, destination, _closing.Token);
         });
     }
 
@@ -214,12 +220,15 @@ internal sealed class SftpPanel : SidePanel, IDisposable
         try
         {
             await step(browser);
+            // A step that succeeds clears the error an earlier one left.
+            if (_showsError) { _status.Text = ""; _showsError = false; }
             return true;
         }
         catch (OperationCanceledException) { return false; }
         catch (Exception ex) when (ex is RemoteOperationException or IOException or UnauthorizedAccessException)
         {
             _status.Text = failed is null ? ex.Message : $"{failed}: {ex.Message}";
+            _showsError = true;
             return false;
         }
     }

@@ -441,7 +441,7 @@ sealed class TerminalTab : Grid, IDisposable
     }
 
     private Task<bool> ConfirmPasteAsync(string text) =>
-        _dialogs.ConfirmAsync(Strings.PasteConfirmTitle, Strings.PasteConfirmBody + "\n\n" + UiText.PastePreview(text), Strings.Paste);
+        _dialogs.ConfirmAsync(Strings.PasteConfirmTitle, UiText.Format(Strings.PasteConfirmBody, text.Count(static c => c is '\n') + 1) + "\n\n" + UiText.PastePreview(text), Strings.Paste);
 
     public void Dispose()
     {

@@ -33,8 +33,8 @@ public interface ISftpBrowser : IAsyncDisposable
     /// <summary>Where browsing starts when the shell reported no working directory.</summary>
     string HomeDirectory { get; }
     Task<IReadOnlyList<RemoteFile>> ListAsync(string directory, CancellationToken cancellationToken);
-    Task DownloadAsync(string remotePath, Stream destination, IProgress<long>? progress, CancellationToken cancellationToken);
-    Task UploadAsync(Stream source, string remotePath, IProgress<long>? progress, CancellationToken cancellationToken);
+    Task DownloadAsync(string remotePath, Stream destination, CancellationToken cancellationToken);
+    Task UploadAsync(Stream source, string remotePath, CancellationToken cancellationToken);
     Task CreateDirectoryAsync(string path, CancellationToken cancellationToken);
 
     /// <summary>A file, or an empty folder.</summary>

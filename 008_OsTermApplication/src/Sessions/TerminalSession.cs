@@ -475,13 +475,11 @@ public sealed partial class TerminalSession : IUserPrompter, IAsyncDisposable
         lock (_gate)
         {
             // A click without a drag leaves Start equal to End.
-            if (wasSingleClick && _terminal.Selection is { Start: var s, End: var e } && s == e)
-            {
-                _terminal.ClearSelection();
-                return string.Empty;
-            }
-            return _terminal.GetSelectedText();
+            if (!(wasSingleClick && _terminal.Selection is { Start: var s, End: var e } && s == e))
+                return _terminal.GetSelectedText();
         }
+        ClearSelection();
+        return string.Empty;
     }
 
     public string SelectedText { get { lock (_gate) return _terminal.GetSelectedText(); } }
@@ -581,10 +579,7 @@ public sealed partial class TerminalSession : IUserPrompter, IAsyncDisposable
         ScreenChanged?.Invoke();
     }
 
-    public void ScrollToBottom()
-    {
-        lock (_gate) _terminal.ScrollToBottom();
-    }
+    public void ScrollToBottom() => Update(t => t.ScrollToBottom());
 
     private void SetState(SessionState state)
     {

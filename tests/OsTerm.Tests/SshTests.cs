@@ -246,11 +246,14 @@ public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerF
         await sftp.DownloadAsync(file.Path, downloaded, None);
         Assert.Equal(content, downloaded.ToArray());
 
-        // The server is this machine, so the link is made beside the folder it points to.
-        string link = folder + "-link";
+        // The server is this machine, so the links are made beside the folder; a broken one must not fail the listing.
+        string link = folder + "-link", broken = folder + "-broken";
         File.CreateSymbolicLink(link, folder);
+        File.CreateSymbolicLink(broken, folder + "-missing");
         IReadOnlyList<RemoteFile> home = await sftp.ListAsync(sftp.HomeDirectory, None);
         File.Delete(link);
+        File.Delete(broken);
+        Assert.True(Assert.Single(home, f => f.Path == broken) is { IsDirectory: false, IsSymlink: true });
         RemoteFile dir = Assert.Single(home, f => f.Path == folder);
         Assert.True(dir.IsDirectory);
         Assert.True(Assert.Single(home, f => f.Path == link) is { IsDirectory: true, IsSymlink: true });

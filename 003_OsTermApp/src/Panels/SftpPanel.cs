@@ -138,6 +138,8 @@ internal sealed class SftpPanel : SidePanel, IDisposable
             Item(Strings.Rename, () => RenameAsync(file));
             Item(Strings.Delete, () => DeleteAsync(file));
         }
+        // A link to a folder has nothing to offer, so it gets no menu button.
+        if (menu.Items.Count == 0) return row;
         Button more = Ui.IconButton(Icons.MoreVertical(16), Strings.More, () => { }, 32);
         more.Flyout = menu;
         more.VerticalAlignment = VerticalAlignment.Center;

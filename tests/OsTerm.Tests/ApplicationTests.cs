@@ -350,6 +350,7 @@ public sealed class ApplicationServiceTests
         await service.SaveAsync(service.Current with { Ai = service.Current.Ai with { BaseUrl = "http://127.0.0.1:8080/v2" } });
         Assert.Equal("sk-one", service.ApiKeyFor(service.Current.Ai));
         Assert.Null(service.ApiKeyFor(service.Current.Ai with { Provider = AiProviderKind.OpenAi }));
+        Assert.Null(service.ApiKeyFor(service.Current.Ai with { BaseUrl = "https://127.0.0.1:8080/v2" }));
 
         // Another host drops it, secret and reference both.
         await service.SaveAsync(service.Current with { Ai = service.Current.Ai with { BaseUrl = "http://localhost:8080/v2" } });

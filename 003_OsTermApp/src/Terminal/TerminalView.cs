@@ -267,13 +267,15 @@ internal sealed class TerminalView : Grid, IDisposable
 
     public async Task InsertTextAsync(string text, bool execute)
     {
-        if (_session is null)
+        var session = _session;
+        if (session is null)
         {
             return;
         }
-        // When no PasteConfirmation handler is set, the text is pasted without asking.
-        if (_session.PasteNeedsConfirmation(text) && PasteConfirmation is { } confirm
-            && !await confirm(text))
+        // When no PasteConfirmation handler is set, the text is pasted without asking. A view
+        // detached or given another session while the user was asked sends nothing.
+        if ((session.PasteNeedsConfirmation(text) && PasteConfirmation is { } confirm
+            && !await confirm(text)) || _session != session)
         {
             return;
         }
@@ -775,18 +777,20 @@ internal sealed class TerminalView : Grid, IDisposable
 
     public async Task PasteFromClipboardAsync()
     {
-        if (_session is null)
+        var session = _session;
+        if (session is null)
         {
             return;
         }
         var text = await DesktopServices.ReadTextAsync();
-        // An empty or null clipboard sends nothing and shows no confirmation.
-        if (string.IsNullOrEmpty(text))
+        // An empty or null clipboard sends nothing and shows no confirmation. Nor does a view
+        // detached or given another session during either wait.
+        if (string.IsNullOrEmpty(text) || _session != session)
         {
             return;
         }
-        if (_session.PasteNeedsConfirmation(text) && PasteConfirmation is { } confirm
-            && !await confirm(text))
+        if ((session.PasteNeedsConfirmation(text) && PasteConfirmation is { } confirm
+            && !await confirm(text)) || _session != session)
         {
             return;
         }

@@ -150,7 +150,7 @@ public sealed class BackupArchive : IBackupArchive
     /// </summary>
     private static BackupSummary Summarize(VaultDocument d)
     {
-        // Profile ids must be unique; ToDictionary throws ArgumentException on a duplicate.
+        // IsValid has rejected duplicate profile ids, on which ToDictionary would throw.
         var names = d.Profiles.ToDictionary(p => p.Id, p => p.Name);
         var profiles = d.Profiles.Count;
         var keys = d.Keys.Count;
@@ -200,7 +200,8 @@ public sealed class BackupArchive : IBackupArchive
         if (!d.Profiles.All(p => p is not null
             && All(p.Name, p.Host, p.Username, p.AuthKind, p.StartupCommand,
                 p.ColorSchemeId, p.JumpHostIds, p.PortForwards, p.Group)
-            && p.PortForwards.All(f => f is not null && All(f.Kind, f.BindHost, f.TargetHost))))
+            && p.PortForwards.All(f => f is not null && All(f.Kind, f.BindHost, f.TargetHost)))
+            || d.Profiles.DistinctBy(p => p.Id).Count() != d.Profiles.Count)
         {
             return false;
         }

@@ -81,11 +81,11 @@ public sealed class SettingsService
                || string.Equals(Host(a.BaseUrl), Host(b.BaseUrl), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// Authority is host plus any non-default port, so a Custom base URL that changes only its
-    /// path keeps the key. A new port drops it. An unparseable URL is compared as its raw text.
+    /// Scheme, host and any non-default port, so a Custom base URL that changes only its path
+    /// keeps the key. A new port or scheme drops it. An unparseable URL is compared as its raw text.
     /// </summary>
     private static string Host(string url)
-        => Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Authority : url;
+        => Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Authority) : url;
 
     /// <summary>The AI assistant's API key; null when unset.</summary>
     public string? ReadAiApiKey()

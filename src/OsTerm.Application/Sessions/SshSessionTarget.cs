@@ -14,7 +14,7 @@ public sealed record SshDependencies(
     TimeProvider Clock);
 
 /// <summary>
-/// Opens an ssh session for a PROFILE (§6.1) and connects directly through the ssh connector.
+/// Opens an ssh session for a PROFILE and connects directly through the ssh connector.
 /// The profile is re-read on each access while it still exists, so changes made to a profile
 /// that is already open are picked up when it reconnects.
 /// <para>
@@ -46,7 +46,7 @@ public sealed class SshSessionTarget : ISessionTarget
     public bool CloseOnCleanExit => !Profile.KeepTabOnDisconnect;
 
     /// <summary>
-    /// The current profile if it has not been deleted (§6.1), otherwise the last one seen.
+    /// The current profile if it has not been deleted, otherwise the last one seen.
     /// </summary>
     public ConnectionProfile Profile
     {

@@ -30,7 +30,7 @@ public sealed class KeyService
         ArgumentNullException.ThrowIfNull(data);
         // Empty input and anything over 256 KiB (262144 bytes) are reported as Unsupported before
         // the parser sees them; only a null array throws.
-        if (data.Length > 256 * 1024 || data.Length == 0)
+        if (data.Length > SshKey.MaxFileBytes || data.Length == 0)
             return KeyImportResult.Unsupported.Instance;
 
         // Any non-success result is returned as-is and nothing is stored.

@@ -313,7 +313,7 @@ public sealed partial class TerminalSession : IUserPrompter, IAsyncDisposable
         var started = _syncStartedAt ??= now;
         // With the anchor at 0 ms, feeds at 50 and 100 ms are deferred and one at 160 ms publishes
         // and restarts the anchor at 160.
-        if (_clock.GetElapsedTime(_syncStartedAt.Value, now) >= SyncTimeout)
+        if (_clock.GetElapsedTime(started, now) >= SyncTimeout)
         {
             _syncStartedAt = now;
             ScreenChanged?.Invoke();

@@ -49,7 +49,7 @@ public sealed class SshKeyParser(TimeProvider clock) : ISshKeyParser
         using (file)
         {
             Key key = file.Key;
-            byte[] blob = ((KeyHostAlgorithm)file.HostKeyAlgorithms.First()).Data;
+            byte[] blob = file.HostKeyAlgorithms.First().Data;
             string type = KeyTypeOf(blob);
             string? comment = string.IsNullOrWhiteSpace(key.Comment) ? null : key.Comment;
             return new KeyImportResult.Success(new SshKey

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace OsTerm.Terminal;
 
 /// <summary>
-/// Интернирование URI обнаруженных ссылок (FR-007a): строка хранится единожды, в ячейке —
-/// ushort-handle (0 = ссылки нет). Лимиты FR-011a: длина URI — 2 КиБ, суммарно — 4 МиБ.
+/// Интернирование URI обнаруженных ссылок: строка хранится единожды, в ячейке —
+/// ushort-handle (0 = ссылки нет). Лимиты: длина URI — 2 КиБ, суммарно — 4 МиБ.
 /// </summary>
 internal sealed class LinkRegistry
 {

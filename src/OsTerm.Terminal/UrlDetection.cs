@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace OsTerm.Terminal;
 
-/// <summary>Распознавание URI в тексте строки (FR-007a): схемы http, https.</summary>
+/// <summary>Распознавание URI в тексте строки: схемы http, https.</summary>
 public static partial class UrlDetection
 {
     /// <summary>

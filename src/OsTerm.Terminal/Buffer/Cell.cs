@@ -3,7 +3,7 @@ namespace OsTerm.Terminal.Buffer;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// One cell (export.tex §21.1.4). Content is a Unicode scalar, or cluster storage when
+/// One cell. Content is a Unicode scalar, or cluster storage when
 /// the high bit is set. Colors are 4-byte tags, not pointers. Link ids are compact table indices.
 /// </summary>
 public struct Cell
@@ -23,7 +23,7 @@ public struct Cell
 
     public CellAttributes Attributes;
 
-    /// <summary>0 = no OSC 8 hyperlink; otherwise an opaque identity, not an address (export.tex §21.1.4).</summary>
+    /// <summary>0 = no OSC 8 hyperlink; otherwise an opaque identity, not an address.</summary>
     public ushort LinkId;
 
     /// <summary>Empty is represented by a zero content word.</summary>

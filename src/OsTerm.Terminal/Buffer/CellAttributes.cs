@@ -3,7 +3,7 @@ namespace OsTerm.Terminal.Buffer;
 using System;
 
 /// <summary>
-/// Per-cell style flags (export.tex §4.7). This is not beauty metadata: rendering, selection
+/// Per-cell style flags. This is not beauty metadata: rendering, selection
 /// presentation, search highlighting, link affordances and marks all consume the same cells.
 /// </summary>
 [Flags]

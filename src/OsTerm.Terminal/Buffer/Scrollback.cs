@@ -52,7 +52,7 @@ public sealed class Scrollback
         }
 
         // Overwrite the oldest in place: this path is hit for every scrolled line in a high-output
-        // session, and must not generate garbage (export.tex §21.3.3).
+        // session, and must not generate garbage.
         _lines[_start] = line;
         // The replaced slot held the oldest line. Advancing _start makes the new line the newest.
         _start = (_start + 1) % _lines.Length;
@@ -61,7 +61,7 @@ public sealed class Scrollback
 
     /// <summary>
     /// Removes and returns the newest retained line — the resize path pulls scrolled-off rows
-    /// BACK onto a grid it now has room for (export.tex §21.2.6).
+    /// BACK onto a grid it now has room for.
     /// </summary>
     public TerminalLine? PopNewest()
     {

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 /// <summary>
 /// A 4-byte color tag: default, indexed, or RGB. Implicit palette changes propagate without
 /// rewriting history — a recolored palette repaints old output because old cells hold tags, not
-/// values (export.tex §4.7).
+/// values.
 /// </summary>
 public readonly record struct TerminalColor
 {

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 
 /// <summary>
-/// One line: a cell array plus cluster storage. Line-owned (export.tex §21.2.6): a line evicted
+/// One line: a cell array plus cluster storage. Line-owned: a line evicted
 /// into scrollback carries its own clusters and is immune to alt-screen or pane disposal.
 /// </summary>
 public sealed class TerminalLine
@@ -132,7 +132,7 @@ public sealed class TerminalLine
         if (columns < oldColumns)
         {
             // A wide group whose head landed in the last column would have its tail cut off by the
-            // shrink — a Head with no Tail after it is an invariant violation (export.tex §21.2.4).
+            // shrink — a Head with no Tail after it is an invariant violation.
             ref Cell last = ref _cells[columns - 1];
             if (last.IsWideHead)
             {
@@ -178,7 +178,7 @@ public sealed class TerminalLine
 
     /// <summary>
     /// A copy that carries ONLY its <see cref="ContentLength"/> — the reflow's view of a line.
-    /// Cluster storage is compacted along, and indexes are line-owned (export.tex §21.2.6).
+    /// Cluster storage is compacted along, and indexes are line-owned.
     /// </summary>
     public TerminalLine TrimmedCopy()
     {
@@ -205,7 +205,7 @@ public sealed class TerminalLine
         return new TerminalLine(cells, clusters, IsWrapped);
     }
 
-    /// <summary>Copies another line in, clusters included (indexes are line-owned, export.tex §21.2.6).</summary>
+    /// <summary>Copies another line in, clusters included (indexes are line-owned).</summary>
     public void CopyFrom(TerminalLine source)
     {
         // Between different widths, the copy truncates or pads with empty cells.

@@ -2,7 +2,7 @@ namespace OsTerm.Terminal.Input;
 
 using System.Globalization;
 
-/// <summary>What a mouse event is, independent of the wire encoding it may become (export.tex §9.4.3).</summary>
+/// <summary>What a mouse event is, independent of the wire encoding it may become.</summary>
 public enum MouseEventKind
 {
     Press,
@@ -32,7 +32,7 @@ public readonly record struct MouseEvent(
     KeyModifiers Modifiers);
 
 /// <summary>
-/// Encodes mouse events for the remote application (export.tex §9.4.3). SGR 1006 when the
+/// Encodes mouse events for the remote application. SGR 1006 when the
 /// application asked for it; the legacy X10 byte form otherwise, which cannot carry a
 /// coordinate above 223. <c>null</c> = the event is not reported.
 /// </summary>

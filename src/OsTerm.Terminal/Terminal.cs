@@ -1975,7 +1975,7 @@ public sealed partial class Terminal : IVtParserHandler
         {
             var group = p.Group(i);
             // A -1 in the first slot is read as 0, so it resets the pen.
-            var param = group[0] == -1 ? 0 : group[0];
+            var param = group[0] == CsiParams.Omitted ? 0 : group[0];
             if (param is >= 30 and <= 37)
             {
                 _pen.Foreground = TerminalColor.FromIndex(param - 30);

@@ -839,7 +839,7 @@ public sealed class VtParser
 
         if (!_paramDigitSeen)
         {
-            _paramValues[_paramValueCount] = -1;
+            _paramValues[_paramValueCount] = CsiParams.Omitted;
         }
 
         _paramValueCount++;

@@ -1263,7 +1263,7 @@ public sealed partial class Terminal : IVtParserHandler
                 return false;
             }
 
-            value = value * 10 + (digit - (byte)'0');
+            value = value * 10 + (digit - '0');
         }
 
         return true;

@@ -6,7 +6,7 @@ using OsTerm.Localization;
 
 namespace OsTerm.App.Dialogs;
 
-/// <summary>専用鍵の一覧管理（仕様 9.3）: 取り込み・名前変更・削除・公開鍵コピー。</summary>
+/// <summary>専用鍵の一覧管理: 取り込み・名前変更・削除・公開鍵コピー。</summary>
 internal sealed class KeyManager
 {
     /// <summary>

@@ -6,7 +6,7 @@ using OsTerm.Localization;
 
 namespace OsTerm.App.Dialogs;
 
-/// <summary>既知ホスト一覧（仕様 5.4）: 削除による再信頼を提供する。</summary>
+/// <summary>既知ホスト一覧: 削除による再信頼を提供する。</summary>
 internal static class KnownHostsDialog
 {
     /// <summary>

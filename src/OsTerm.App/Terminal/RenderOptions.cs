@@ -4,7 +4,7 @@ namespace OsTerm.App.Terminal;
 
 /// <summary>
 /// Per-frame view state the renderer needs beside the snapshot. It lives in the App because
-/// 002 does not know Core's settings types.
+/// the terminal project does not know Core's settings types.
 /// </summary>
 internal readonly record struct RenderOptions(
     CursorShape CursorShape,

@@ -141,7 +141,7 @@ internal sealed class KeyManager
             await using var stream = await file.OpenStreamForReadAsync();
             // Files over 256 KiB (262,144 bytes) are reported as unsupported before anything is
             // read into memory.
-            if (stream.Length > 256 * 1024)
+            if (stream.Length > Core.Model.SshKey.MaxFileBytes)
             {
                 _message.Text = Strings.KeyUnsupported;
                 return;

@@ -60,7 +60,7 @@ internal sealed class ProfileEditor
     /// <summary>
     /// The box clamps to the valid TCP port range of 1 to 65535.
     /// </summary>
-    private readonly NumberBox _port = new() { Header = Strings.Port, Minimum = 1, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+    private readonly NumberBox _port = new() { Header = Strings.Port, Minimum = ConnectionProfile.MinPort, Maximum = ConnectionProfile.MaxPort, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
     private readonly TextBox _user = new() { Header = Strings.Username };
     private readonly ComboBox _auth = new() { Header = Strings.Authentication, HorizontalAlignment = HorizontalAlignment.Stretch };
     private readonly PasswordBox _password = new() { Header = Strings.Password };
@@ -75,10 +75,10 @@ internal sealed class ProfileEditor
     private readonly TextBox _group = new() { Header = Strings.Group };
     private readonly TextBox _startup = new() { Header = Strings.StartupCommand };
     private readonly ComboBox _scheme = new() { Header = Strings.ColorScheme, HorizontalAlignment = HorizontalAlignment.Stretch };
-    private readonly NumberBox _fontSize = new() { Header = Strings.FontSize, Minimum = 8, Maximum = 32, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+    private readonly NumberBox _fontSize = new() { Header = Strings.FontSize, Minimum = ConnectionProfile.MinFontSize, Maximum = ConnectionProfile.MaxFontSize, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
     private readonly ListView _jumps = new() { Header = Strings.JumpHosts, SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 140 };
-    private readonly NumberBox _keepAlive = new() { Header = Strings.KeepAlive, Minimum = 0, Maximum = 3600 };
-    private readonly NumberBox _timeout = new() { Header = Strings.ConnectTimeout, Minimum = 5, Maximum = 300 };
+    private readonly NumberBox _keepAlive = new() { Header = Strings.KeepAlive, Minimum = 0, Maximum = ConnectionProfile.MaxKeepAliveSeconds };
+    private readonly NumberBox _timeout = new() { Header = Strings.ConnectTimeout, Minimum = ConnectionProfile.MinConnectTimeoutSeconds, Maximum = ConnectionProfile.MaxConnectTimeoutSeconds };
     private readonly CheckBox _keepTab = new() { Content = Strings.KeepTabOnDisconnect };
     private readonly StackPanel _forwards = new() { Spacing = 6 };
     private readonly TextBlock _error = new() { Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.IndianRed), TextWrapping = TextWrapping.Wrap };
@@ -286,16 +286,16 @@ internal sealed class ProfileEditor
         {
             Name = _name.Text,
             Host = _host.Text,
-            Port = ToInt(_port.Value, 22),
+            Port = ToInt(_port.Value, ConnectionProfile.DefaultSshPort),
             Username = _user.Text,
             Auth = auth,
             Group = _group.Text.Trim(),
             StartupCommand = _startup.Text.Trim(),
             ColorSchemeId = (_scheme.SelectedItem as SchemeChoice)?.Scheme.Id ?? BuiltInSchemes.Default.Id,
-            FontSize = ToInt(_fontSize.Value, 13),
+            FontSize = ToInt(_fontSize.Value, ConnectionProfile.DefaultFontSize),
             JumpHostIds = [.. _jumps.SelectedItems.OfType<ProfileChoice>().Select(c => c.Profile.Id)],
-            KeepAliveSeconds = ToInt(_keepAlive.Value, 30),
-            ConnectTimeoutSeconds = ToInt(_timeout.Value, 15),
+            KeepAliveSeconds = ToInt(_keepAlive.Value, ConnectionProfile.DefaultKeepAliveSeconds),
+            ConnectTimeoutSeconds = ToInt(_timeout.Value, ConnectionProfile.DefaultConnectTimeoutSeconds),
             KeepTabOnDisconnect = _keepTab.IsChecked == true,
             PortForwards =
             [
@@ -304,7 +304,7 @@ internal sealed class ProfileEditor
                     {
                         // ComboBox は未選択のとき -1 を返すので、既定の種類へ直す。
                         Kind = (PortForwardKind)Math.Max(0, r.Kind.SelectedIndex),
-                        BindHost = r.BindHost.Text.Trim().Length > 0 ? r.BindHost.Text.Trim() : "127.0.0.1",
+                        BindHost = r.BindHost.Text.Trim().Length > 0 ? r.BindHost.Text.Trim() : PortForwardRule.Loopback,
                         BindPort = ToInt(r.BindPort.Value, 0),
                         TargetHost = r.TargetHost.Text.Trim(),
                         TargetPort = ToInt(r.TargetPort.Value, 0),
@@ -326,9 +326,9 @@ internal sealed class ProfileEditor
         kind.SelectedIndex = rule is null ? 0 : (int)rule.Kind;
 
         var targetHost = new TextBox { Header = Strings.TargetHost, Text = rule?.TargetHost ?? "", HorizontalAlignment = HorizontalAlignment.Stretch };
-        var targetPort = new NumberBox { Header = Strings.TargetPort, Value = rule?.TargetPort ?? 0, Minimum = 0, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
-        var bindHost = new TextBox { Header = Strings.BindAddress, Text = rule?.BindHost ?? "127.0.0.1", HorizontalAlignment = HorizontalAlignment.Stretch };
-        var bindPort = new NumberBox { Header = Strings.Port, Value = rule?.BindPort ?? 0, Minimum = 0, Maximum = 65535, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        var targetPort = new NumberBox { Header = Strings.TargetPort, Value = rule?.TargetPort ?? 0, Minimum = 0, Maximum = ConnectionProfile.MaxPort, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        var bindHost = new TextBox { Header = Strings.BindAddress, Text = rule?.BindHost ?? PortForwardRule.Loopback, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var bindPort = new NumberBox { Header = Strings.Port, Value = rule?.BindPort ?? 0, Minimum = 0, Maximum = ConnectionProfile.MaxPort, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
 
         var row = new Grid { ColumnSpacing = 8 };
         for (var i = 0; i < 5; i++)

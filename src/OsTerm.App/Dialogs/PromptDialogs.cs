@@ -42,7 +42,7 @@ internal static class PromptDialogs {
     /// "host:2222".
     /// </summary>
     private static string Target(string host, int port) =>
-        port == 22 ? host : $"{host}:{port}";
+        port == ConnectionProfile.DefaultSshPort ? host : $"{host}:{port}";
 
     private static async Task<UserResponse> HostKeyAsync(DialogService dialogs, string title, string body,
         (string Label, string Value)[] rows, bool danger) {

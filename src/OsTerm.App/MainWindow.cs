@@ -340,8 +340,7 @@ sealed class MainWindow : Window
     {
         // The icon takes its colour from the profile's own scheme, so rows match their terminal
         // palette.
-        var colors = ToColor(BuiltInSchemes.ById(profile.ColorSchemeId).Palette[ProfileIconColorIndex]);
-        var iconBrush = new SolidColorBrush(colors);
+        var iconBrush = new SolidColorBrush(ToColor(BuiltInSchemes.ById(profile.ColorSchemeId).Palette[ProfileIconColorIndex]));
         UIElement icon = profile.Auth is AuthMethod.PublicKey
             ? Icons.Glyph("\uE8D7", 20, iconBrush)
             : Icons.Server(iconBrush);

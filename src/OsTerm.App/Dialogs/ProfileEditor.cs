@@ -274,7 +274,7 @@ internal sealed class ProfileEditor
         // When public key is chosen but no key is selected, this falls through to AskEveryTime
         // rather than failing.
         var auth = type == typeof(AuthMethod.Password) ? (AuthMethod)new AuthMethod.Password("")
-            : type == typeof(AuthMethod.PublicKey) && (_key.SelectedItem as KeyChoice) is { } key ? new AuthMethod.PublicKey(key.Key.Id)
+            : type == typeof(AuthMethod.PublicKey) && _key.SelectedItem is KeyChoice key ? new AuthMethod.PublicKey(key.Key.Id)
             : type == typeof(AuthMethod.KeyboardInteractive) ? AuthMethod.KeyboardInteractive.Instance
             : AuthMethod.AskEveryTime.Instance;
 

@@ -57,40 +57,39 @@ sealed class TerminalTab : Grid, IDisposable
 
         // The session raises its events off the window thread, so each handler only sends work to
         // the dispatcher and touches no UI itself.
-        var tab = this;
-        session.TitleChanged += () => tab._dispatcher.TryEnqueue(() => tab.TitleChanged?.Invoke());
-        session.BellRung += () => tab._dispatcher.TryEnqueue(() => tab.BellRung?.Invoke());
+        session.TitleChanged += () => _dispatcher.TryEnqueue(() => TitleChanged?.Invoke());
+        session.BellRung += () => _dispatcher.TryEnqueue(() => BellRung?.Invoke());
         session.StateChanged += () =>
         {
             // Read the state when the event is raised, so the window thread sees each state in
             // order even if the session has moved on before the queued call runs.
             var state = session.State;
-            tab._dispatcher.TryEnqueue(() => tab.OnStateChanged(state));
+            _dispatcher.TryEnqueue(() => OnStateChanged(state));
         };
         // A burst of copy requests puts at most one call on the queue, and that call uses only the
         // newest text.
         var copy = new Coalesced(_dispatcher, () =>
         {
             // Clearing the slot makes a later call that finds nothing waiting do nothing.
-            var text = Interlocked.Exchange(ref tab._remoteCopy, null);
+            var text = Interlocked.Exchange(ref _remoteCopy, null);
             if (text != null)
             {
-                tab.OnRemoteCopy(text);
+                OnRemoteCopy(text);
             }
         });
         session.ClipboardWriteRequested += text =>
         {
             // Store the text before posting, so the queued call always finds it.
-            Volatile.Write(ref tab._remoteCopy, text);
+            Volatile.Write(ref _remoteCopy, text);
             copy.Post();
         };
         session.NotificationRequested += (heading, body) =>
         {
             // Notifications are rate-limited on the raising thread, so dropped ones never reach
             // the queue.
-            if (tab.TakeNotificationSlot())
+            if (TakeNotificationSlot())
             {
-                tab._dispatcher.TryEnqueue(() => tab.NotificationRequested?.Invoke(heading, body));
+                _dispatcher.TryEnqueue(() => NotificationRequested?.Invoke(heading, body));
             }
         };
 
@@ -225,9 +224,8 @@ sealed class TerminalTab : Grid, IDisposable
 
     private async Task AnswerAsync(UserRequest request)
     {
-        TerminalSession session = Session;
         var response = await PromptDialogs.AskAsync(_dialogs, request);
-        session.Answer(response);
+        Session.Answer(response);
     }
 
     // -- find bar -------------------------------------------------------

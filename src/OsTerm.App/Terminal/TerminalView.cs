@@ -67,7 +67,7 @@ internal sealed class TerminalView : Grid, IDisposable
     /// sent twice.
     /// </summary>
     private int _sentLength;
-    private bool _composing => _compositions > 0;
+    private bool IsComposing => _compositions > 0;
 
     // Mouse selection state.
     private bool _selecting;
@@ -437,7 +437,7 @@ internal sealed class TerminalView : Grid, IDisposable
         if (!focused)
         {
             // A composition abandoned by a focus change may never raise TextCompositionEnded.
-            // Without this reset, _composing would stay true, and ScheduleFlush would then hold
+            // Without this reset, IsComposing would stay true, and ScheduleFlush would then hold
             // back all typed text.
             _compositions = 0;
         }
@@ -474,7 +474,7 @@ internal sealed class TerminalView : Grid, IDisposable
         }
         // No shortcut is checked during a composition, and the key is not marked handled, so the
         // TextBox still sees it.
-        if (_composing)
+        if (IsComposing)
         {
             // Modifier keys and Backspace must reach the TextBox to edit the
             // composition; anything else commits it and is replayed afterwards.
@@ -709,7 +709,7 @@ internal sealed class TerminalView : Grid, IDisposable
             _clearQueued = false;
             // Text inside an active composition belongs to the IME. OnCompositionEnded sends the
             // committed part and schedules the flush again.
-            if (_composing)
+            if (IsComposing)
             {
                 return;
             }
@@ -1055,7 +1055,7 @@ internal sealed class TerminalView : Grid, IDisposable
         // The hovered cell's link id is passed along with its position.
         if (_session?.LinkAt(row, col, _snapshot.Lines[row].Cells[col].LinkId) is { } target)
         {
-            LinkActivated?.Invoke(target.Item1, target.Item2);
+            LinkActivated?.Invoke(target.Uri, target.IsOsc8);
             return true;
         }
         return false;
@@ -1068,15 +1068,15 @@ internal sealed class TerminalView : Grid, IDisposable
         {
             Items =
             {
-                TerminalView.CreateMenuItem(Strings.Copy, () => CopySelection(), hasSelection),
-                TerminalView.CreateMenuItem(Strings.Paste, () => _ = PasteFromClipboardAsync()),
-                TerminalView.CreateMenuItem(Strings.SelectAll, () => _session?.SelectAll()),
-                TerminalView.CreateMenuItem(Strings.Find, () => FindRequested?.Invoke()),
-                TerminalView.CreateMenuItem(Strings.ClearScrollback, () => MenuCommand?.Invoke(TerminalMenuCommand.ClearScrollback)),
+                CreateMenuItem(Strings.Copy, () => CopySelection(), hasSelection),
+                CreateMenuItem(Strings.Paste, () => _ = PasteFromClipboardAsync()),
+                CreateMenuItem(Strings.SelectAll, () => _session?.SelectAll()),
+                CreateMenuItem(Strings.Find, () => FindRequested?.Invoke()),
+                CreateMenuItem(Strings.ClearScrollback, () => MenuCommand?.Invoke(TerminalMenuCommand.ClearScrollback)),
                 new MenuFlyoutSeparator(),
-                TerminalView.CreateMenuItem(Strings.Files, () => MenuCommand?.Invoke(TerminalMenuCommand.Files)),
-                TerminalView.CreateMenuItem(Strings.Snippets, () => MenuCommand?.Invoke(TerminalMenuCommand.Snippets)),
-                TerminalView.CreateMenuItem(Strings.AiAssistant, () => MenuCommand?.Invoke(TerminalMenuCommand.Assistant)),
+                CreateMenuItem(Strings.Files, () => MenuCommand?.Invoke(TerminalMenuCommand.Files)),
+                CreateMenuItem(Strings.Snippets, () => MenuCommand?.Invoke(TerminalMenuCommand.Snippets)),
+                CreateMenuItem(Strings.AiAssistant, () => MenuCommand?.Invoke(TerminalMenuCommand.Assistant)),
             },
         };
         menu.ShowAt(_canvas, position);

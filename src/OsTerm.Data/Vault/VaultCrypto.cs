@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace OsTerm.Data.Vault;
 
 /// <summary>
-/// AES-256-GCM 볼트 암호화(PDF 2026-07-29 §4.1절과 같은 KEK/DEK 봉투 구조).
+/// AES-256-GCM 볼트 암호화(KEK/DEK 봉투 구조).
 ///
 /// 봉투 포맷: [nonce 12바이트][GCM 인증 태그 16바이트][암호문]. 호출자가 넘기는
 /// AAD(추가 인증 데이터)가 함께 인증되어 변조 시 복호화가 실패한다.

@@ -5,8 +5,8 @@ using OsTerm.Core.Model;
 namespace OsTerm.Data.Vault;
 
 /// <summary>
-/// <para>볼트 파일 최상위 문서(Vault 평문 페이로드). PDF(2026-07-29) §3.1의
-/// 스키마(profiles/snippets/ssh_keys/known_hosts/secrets/settings)와 4.1절
+/// <para>볼트 파일 최상위 문서(Vault 평문 페이로드).
+/// 스키마(profiles/snippets/ssh_keys/known_hosts/secrets/settings)와
 /// AES-256-GCM 볼트 암호화 방식을 살린 설계.</para>
 ///
 /// <para>설계 차이(명시): 항목별 저장·쿼리 가능한 SQLite 대신, 문서 전체를 하나의
@@ -52,7 +52,7 @@ internal sealed class VaultDocument
     }
 }
 
-/// <summary>접속 프로파일 행(PDF profiles 스키마). 비밀값은 들어 있지 않다 — 비밀 정보는 참조 키로만 가리킨다.</summary>
+/// <summary>접속 프로파일 행(profiles 스키마). 비밀값은 들어 있지 않다 — 비밀 정보는 참조 키로만 가리킨다.</summary>
 internal sealed class ProfileDto
 {
     public long Id { get; set; }
@@ -103,7 +103,7 @@ internal sealed class ProfileDto
     public int SortOrder { get; set; }
 }
 
-/// <summary>프로파일에 포함되는 포워딩 규칙 — <see cref="ProfileDto"/>에 내장된다(PDF port_forwards 개념을 문서 내 리스트로 표현).</summary>
+/// <summary>프로파일에 포함되는 포워딩 규칙 — <see cref="ProfileDto"/>에 내장된다(port_forwards 개념을 문서 내 리스트로 표현).</summary>
 internal sealed class PortForwardDto
 {
     /// <summary>"local" | "remote" | "dynamic".</summary>
@@ -118,7 +118,7 @@ internal sealed class PortForwardDto
     public int TargetPort { get; set; }
 }
 
-/// <summary>명령 스니펫 행(PDF snippets 스키마).</summary>
+/// <summary>명령 스니펫 행(snippets 스키마).</summary>
 internal sealed class SnippetDto
 {
     public long Id { get; set; }
@@ -136,7 +136,7 @@ internal sealed class SnippetDto
     public long? ProfileId { get; set; }
 }
 
-/// <summary>저장된 SSH 키 행(PDF ssh_keys 스키마). 개인키 바이트는 볼트 문서 안에 담긴다.</summary>
+/// <summary>저장된 SSH 키 행(ssh_keys 스키마). 개인키 바이트는 볼트 문서 안에 담긴다.</summary>
 internal sealed class SshKeyDto
 {
     /// <summary>
@@ -164,7 +164,7 @@ internal sealed class SshKeyDto
     public byte[] PrivateKey { get; set; } = [];
 }
 
-/// <summary>known_hosts 행(PDF known_hosts 스키마).</summary>
+/// <summary>known_hosts 행(known_hosts 스키마).</summary>
 internal sealed class KnownHostDto
 {
     public long Id { get; set; }
@@ -182,7 +182,7 @@ internal sealed class KnownHostDto
     public DateTimeOffset AcceptedAt { get; set; }
 }
 
-/// <summary>영속화되는 앱 설정(PDF settings 키-값 저장소를 타입화된 DTO로 표현 — 설계 차이 4.3).</summary>
+/// <summary>영속화되는 앱 설정(settings 키-값 저장소를 타입화된 DTO로 표현).</summary>
 internal sealed class SettingsDto
 {
     public string FontFamily { get; set; } = "D2Coding";
@@ -229,7 +229,7 @@ internal sealed class AiSettingsDto
     public int ContextLines { get; set; } = 200;
 }
 
-/// <summary>평문 JSON 백업 봉투(PDF 4.8절 JSON). 볼트 문서에 더해 앱 설정까지 한 번에 옮긴다.</summary>
+/// <summary>평문 JSON 백업 봉투. 볼트 문서에 더해 앱 설정까지 한 번에 옮긴다.</summary>
 internal sealed class BackupDocument
 {
     /// <summary>

@@ -303,8 +303,8 @@ public sealed class EncryptedVault : IVault, IDisposable
     /// <summary>
     /// Swaps the whole document in at once and saves it once: one password derivation
     /// for a sync, not one per row. Secrets nothing references any more are dropped,
-    /// like the manager's copy does through DeleteSecret; keepSecretRef is taken
-    /// apart and written - that one is the unseal key data lives in (ADR-014).
+    /// as when a profile is deleted; keepSecretRef is kept apart and carried over
+    /// from the current document - that one is the AI key, which only the settings refer to.
     /// </summary>
     internal Task ReplaceAsync(VaultDocument document, string keepSecretRef)
     {

@@ -21,7 +21,7 @@ public sealed class BackupArchive : IBackupArchive
     private readonly int _iterations;
 
     public BackupArchive(EncryptedVault vault, JsonSettingsStore settings)
-        : this(vault, settings, 600_000)
+        : this(vault, settings, VaultCrypto.DefaultIterations)
     {
     }
 
@@ -43,7 +43,7 @@ public sealed class BackupArchive : IBackupArchive
             var header = new byte[HeaderLength];
             Magic.CopyTo(header);
             header[4] = FormatVersion;
-            var salt = RandomNumberGenerator.GetBytes(16);
+            var salt = RandomNumberGenerator.GetBytes(VaultCrypto.SaltSize);
             salt.CopyTo(header, 5);
             BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(21), _iterations);
             // The token only stops derivation that has not started yet.
@@ -88,7 +88,7 @@ public sealed class BackupArchive : IBackupArchive
         var iterations = BinaryPrimitives.ReadInt32LittleEndian(file.AsSpan(21));
         // The bounds are inclusive, and a negative value read from the header also falls below
         // 1,000. Both checks run before any key derivation.
-        if (iterations is < 1_000 or > 10_000_000)
+        if (iterations is < VaultCrypto.MinIterations or > VaultCrypto.MaxIterations)
         {
             return BackupImportResult.Corrupt;
         }
@@ -188,7 +188,7 @@ public sealed class BackupArchive : IBackupArchive
     {
         var d = document.Vault;
         // A vault version above 1 is rejected. For Secrets, only the values are checked.
-        if (d is null || document.Settings is null || d.Version > 1)
+        if (d is null || document.Settings is null || d.Version > VaultDocument.CurrentVersion)
         {
             return false;
         }

@@ -44,7 +44,7 @@ public sealed class EncryptedVault : IVault, IDisposable
 
     [SupportedOSPlatform("windows")]
     public EncryptedVault(AppDataPaths paths)
-        : this(paths, new DpapiKeyProtector(), 600_000)
+        : this(paths, new DpapiKeyProtector(), VaultCrypto.DefaultIterations)
     {
     }
 
@@ -162,7 +162,7 @@ public sealed class EncryptedVault : IVault, IDisposable
         // A null or empty password removes it, and the next save writes a DPAPI header.
         if (!string.IsNullOrEmpty(newPassword))
         {
-            var salt = RandomNumberGenerator.GetBytes(16);
+            var salt = RandomNumberGenerator.GetBytes(VaultCrypto.SaltSize);
             // Derived on the thread pool outside _gate, so readers are not blocked during the
             // iterations.
             var key = await Task.Run(
@@ -439,7 +439,7 @@ public sealed class EncryptedVault : IVault, IDisposable
         // The count is read before anything is authenticated, so this bound caps the cost a
         // damaged header can demand. A file written with fewer than 1,000 iterations cannot be
         // unlocked.
-        if (iterations is < 1_000 or > 10_000_000)
+        if (iterations is < VaultCrypto.MinIterations or > VaultCrypto.MaxIterations)
         {
             throw new InvalidDataException("Unacceptable key derivation parameters.");
         }

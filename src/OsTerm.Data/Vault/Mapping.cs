@@ -113,7 +113,7 @@ internal static class Mapping
             : new PortForwardRule
             {
                 Kind = kind.Value,
-                BindHost = d.BindHost is { Length: > 0 } bindHost ? bindHost : "127.0.0.1",
+                BindHost = d.BindHost is { Length: > 0 } bindHost ? bindHost : PortForwardRule.Loopback,
                 BindPort = d.BindPort,
                 TargetHost = d.TargetHost,
                 TargetPort = d.TargetPort,

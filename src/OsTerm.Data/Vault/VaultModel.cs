@@ -65,7 +65,7 @@ internal sealed class ProfileDto
     /// These initializers also supply the value when stored JSON omits a field. For example, a
     /// profile without a port reads back as 22.
     /// </summary>
-    public int Port { get; set; } = 22;
+    public int Port { get; set; } = ConnectionProfile.DefaultSshPort;
 
     public string Username { get; set; } = "";
 
@@ -86,15 +86,15 @@ internal sealed class ProfileDto
 
     public string ColorSchemeId { get; set; } = "";
 
-    public int FontSize { get; set; } = 13;
+    public int FontSize { get; set; } = ConnectionProfile.DefaultFontSize;
 
     public List<long> JumpHostIds { get; set; } = [];
 
     public List<PortForwardDto> PortForwards { get; set; } = [];
 
-    public int KeepAliveSeconds { get; set; } = 30;
+    public int KeepAliveSeconds { get; set; } = ConnectionProfile.DefaultKeepAliveSeconds;
 
-    public int ConnectTimeoutSeconds { get; set; } = 15;
+    public int ConnectTimeoutSeconds { get; set; } = ConnectionProfile.DefaultConnectTimeoutSeconds;
 
     public bool KeepTabOnDisconnect { get; set; } = true;
 
@@ -185,13 +185,13 @@ internal sealed class KnownHostDto
 /// <summary>영속화되는 앱 설정(settings 키-값 저장소를 타입화된 DTO로 표현).</summary>
 internal sealed class SettingsDto
 {
-    public string FontFamily { get; set; } = "D2Coding";
+    public string FontFamily { get; set; } = AppSettings.DefaultFontFamily;
 
-    public int FontSize { get; set; } = 13;
+    public int FontSize { get; set; } = ConnectionProfile.DefaultFontSize;
 
     public string ColorSchemeId { get; set; } = BuiltInSchemes.Default.Id;
 
-    public int ScrollbackLines { get; set; } = 10000;
+    public int ScrollbackLines { get; set; } = AppSettings.DefaultScrollbackLines;
 
     /// <summary>"Block" | "Underline" | "Bar".</summary>
     public string CursorShape { get; set; } = "Block";
@@ -226,7 +226,7 @@ internal sealed class AiSettingsDto
 
     public string ApiKeyRef { get; set; } = "";
 
-    public int ContextLines { get; set; } = 200;
+    public int ContextLines { get; set; } = AiSettings.DefaultContextLines;
 }
 
 /// <summary>평문 JSON 백업 봉투. 볼트 문서에 더해 앱 설정까지 한 번에 옮긴다.</summary>

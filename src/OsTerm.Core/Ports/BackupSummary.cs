@@ -1,6 +1,6 @@
 namespace OsTerm.Core.Ports;
 
-/// <summary>What an export or import contained, as per-section counts (spec §7.4: the share/export surface is decided — profiles + non-private keys + known_hosts + snippets + startup commands + auto-run snippets + saved tunnels).</summary>
+/// <summary>What an export or import contained, as per-section counts (profiles + keys + known_hosts + snippets + startup commands + auto-run snippets + saved tunnels).</summary>
 public sealed record BackupSummary(
     int Profiles,
     int Keys,

@@ -3,7 +3,7 @@ using OsTerm.Core.Model;
 namespace OsTerm.Core.Ports;
 
 /// <summary>
-/// The outcome of an SSH connect. Terminal states (spec §8 States) are reported through this return
+/// The outcome of an SSH connect. Terminal states are reported through this return
 /// value rather than by throwing, so callers can pattern-match exhaustively.
 /// </summary>
 public abstract record SshConnectOutcome
@@ -19,8 +19,8 @@ public abstract record SshConnectOutcome
     public sealed record Connected(ISshSession Session) : SshConnectOutcome;
 
     /// <summary>
-    /// The host key did not verify (<see cref="HostKeyVerdict.Changed"/> or <see cref="HostKeyVerdict.New"/>,
-    /// spec §7.5). The connect did not complete; run a fresh connect once the user has confirmed the change
+    /// The host key did not verify (<see cref="HostKeyVerdict.Changed"/> or <see cref="HostKeyVerdict.New"/>).
+    /// The connect did not complete; run a fresh connect once the user has confirmed the change
     /// (e.g. <c>ssh-keygen -R &lt;host&gt;</c>).
     /// </summary>
     public sealed record HostKeyNotTrusted(HostKeyInfo Key, HostKeyVerdict Verdict) : SshConnectOutcome;

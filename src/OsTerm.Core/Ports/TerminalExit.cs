@@ -1,8 +1,8 @@
 namespace OsTerm.Core.Ports;
 
 /// <summary>
-/// How the remote shell/command ended, reported by <see cref="ITerminalConnection.ExitInfo"/>. <c>exit status N</c> (spec §8 step 8 /
-/// §6.1) carries <see cref="ExitCode"/>; a channel that ended for another reason carries <see cref="Error"/> instead.
+/// How the remote shell/command ended, reported by <see cref="ITerminalConnection.ExitInfo"/>. <c>exit status N</c>
+/// carries <see cref="ExitCode"/>; a channel that ended for another reason carries <see cref="Error"/> instead.
 /// </summary>
 public sealed record TerminalExit(int? ExitCode, string? Error = null)
 {

@@ -28,7 +28,7 @@ public sealed record AppSettings
     public int FontSize { get; init; } = 13;
 
     /// <summary>
-    /// The preferred <see cref="ColorScheme"/>'s id, not its name — the name is user content and
+    /// The preferred <see cref="TerminalColorScheme"/>'s id, not its name — the name is user content and
     /// editable, so only the id is a unique choice.
     /// </summary>
     public string ColorSchemeId { get; init; } = BuiltInSchemes.Default.Id;
@@ -57,7 +57,7 @@ public sealed record AppSettings
     public bool ShowRemoteNotifications { get; init; } = true;
 
     /// <summary>
-    /// The id of the <see cref="LocalShellProfile"/> opened by default for a new local terminal.
+    /// The id of the <see cref="LocalShell"/> opened by default for a new local terminal.
     /// Empty means the overall default shell.
     /// </summary>
     public string DefaultLocalShellId { get; init; } = "";

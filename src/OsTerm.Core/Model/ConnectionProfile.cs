@@ -90,7 +90,7 @@ public sealed record ConnectionProfile
     public string StartupCommand { get; init; } = "";
 
     /// <summary>
-    /// The <see cref="ColorScheme"/> this profile's terminal is painted with, by its unique id.
+    /// The <see cref="TerminalColorScheme"/> this profile's terminal is painted with, by its unique id.
     /// </summary>
     public string ColorSchemeId { get; init; } = "one_dark";
 

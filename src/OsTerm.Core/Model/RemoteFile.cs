@@ -45,7 +45,7 @@ public sealed record RemoteFile
 
     public required int Permissions { get; init; }
 
-    /// <summary>listing rendered in the conventional ls(1) style.</summary>
+    /// <summary>The permissions rendered in the conventional ls(1) style.</summary>
     public string PermissionString
     {
         get

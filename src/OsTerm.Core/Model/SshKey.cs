@@ -1,7 +1,7 @@
 namespace OsTerm.Core.Model;
 
-/// <summary>A stored SSH key's public metadata. The encrypted private key lives in a parallel
-/// BLOB in SqliteStore — this record is what the UI binds to and what gets serialized.</summary>
+/// <summary>A stored SSH key's public metadata. The private key lives beside it in the encrypted
+/// vault — this record is what the UI binds to and what gets serialized.</summary>
 public sealed record SshKey
 {
     /// <summary>

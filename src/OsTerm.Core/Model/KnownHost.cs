@@ -20,5 +20,5 @@ public sealed record KnownHost
     public required DateTimeOffset AcceptedAt { get; init; }
 
     /// <summary>The literal host token as it appears in a known_hosts file.</summary>
-    public string HostKey => Port == 22 ? Host : $"[{Host}]:{Port}";
+    public string HostKey => Port == ConnectionProfile.DefaultSshPort ? Host : $"[{Host}]:{Port}";
 }

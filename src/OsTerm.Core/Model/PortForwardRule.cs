@@ -18,9 +18,9 @@ public sealed record PortForwardRule
     /// port.
     /// </summary>
     public bool IsComplete =>
-        BindPort is >= 1 and <= 65535 &&
+        BindPort is >= ConnectionProfile.MinPort and <= ConnectionProfile.MaxPort &&
         (Kind == PortForwardKind.Dynamic ||
-         (!string.IsNullOrWhiteSpace(TargetHost) && TargetPort is >= 1 and <= 65535));
+         (!string.IsNullOrWhiteSpace(TargetHost) && TargetPort is >= ConnectionProfile.MinPort and <= ConnectionProfile.MaxPort));
 
     public const string Loopback = "127.0.0.1";
 }

@@ -7,7 +7,7 @@ using OsTerm.Ssh;
 
 namespace OsTerm.Tests;
 
-/// <summary>004 against the real sshd of <see cref="SshServerFixture"/>, through <see cref="SshConnector"/>.</summary>
+/// <summary>The SSH part against the real sshd of <see cref="SshServerFixture"/>, through <see cref="SshConnector"/>.</summary>
 public sealed class SshTests(SshServerFixture server) : IClassFixture<SshServerFixture>
 {
     private static readonly CancellationToken None = CancellationToken.None;

@@ -9,7 +9,7 @@ using OsTerm.Data.Vault;
 
 namespace OsTerm.Tests;
 
-/// <summary>The 007 stores on a vault in a temp folder, joined as AppServices joins them.</summary>
+/// <summary>The data stores on a vault in a temp folder, joined as AppServices joins them.</summary>
 internal sealed class TestVault : IDisposable
 {
     // The lowest count the vault and the backup accept on reading.
